@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using WCFCommunications.Interface;
+
+
+namespace WCFCommunications.Module
+{
+	internal static class PerformanceCounters
+	{
+		private const string QUEUE_SIZE_COUNTER = "Current Queue Size";
+
+		private static SimplePerformanceCounters baseMessageCounters;
+
+
+		public static void Startup(Type[] eventTypes)
+		{
+			if (baseMessageCounters == null)
+			{
+				string[] array = new string[eventTypes.Length];
+				string[] array2 = new string[eventTypes.Length];
+				for (int i = 0; i < eventTypes.Length; i++)
+				{
+					array[i] = eventTypes[i].Name;
+					array2[i] = eventTypes[i].Name + " WCF Transport object";
+				}
+				baseMessageCounters = new SimplePerformanceCounters("WCF Messaging", array, array2, new string[] { "Current Queue Size" }, false);
+			}
+		}
+
+		public static void Shutdown()
+		{
+			if (baseMessageCounters != null)
+			{
+				baseMessageCounters.Dispose();
+				baseMessageCounters = null;
+			}
+		}
+
+		public static void ReportQueueSize<T>(int current)
+		{
+			if (baseMessageCounters != null)
+			{
+				baseMessageCounters.Report(typeof(T).Name, "Current Queue Size", current);
+			}
+		}
+	}
+
+}

@@ -1,0 +1,162 @@
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.Diagnostics;
+using System.Threading;
+using System;
+using WCFCommunications.Interface.Biz_Entities;
+using WCFCommunications.Interface.Constants;
+using WCFCommunications.Interface.Services;
+using WCFCommunications.Module.Biz_Entities;
+
+
+namespace WCFCommunications.Module.Services
+{
+    internal class ManualConnectionProcessor : IDisposable
+    {
+        /// <summary>
+        /// This field is static, so every instance shares one poll interval and the most recently
+        /// built processor sets it for all pollers.
+        /// </summary>
+        private static TimeSpan _pollInterval;
+
+        private IDictionary<string, ServiceProvider> _providers;
+
+        public ManualConnectionProcessor(IList<SimpleServiceDescription> providers, TimeSpan pollInterval)
+        {
+            _pollInterval = pollInterval;
+
+            // A zero interval is replaced with the default, so polling never spins without
+            // waiting. Negative values are kept as given.
+            if (_pollInterval.TotalSeconds == 0)
+                _pollInterval = SimpleServiceModelConfigurationConstants.DEFAULT_POLL_INTERVAL;
+
+            _providers = new Dictionary<string, ServiceProvider>();
+
+            foreach (var provider in providers)
+            {
+                Trace.WriteLine("ServiceProvider adding service " + provider.Address);
+                var sp = new ServiceProvider(provider);
+                // The address is the key, so two providers with the same address make
+                // Dictionary.Add throw. Pollers that were already started keep running.
+                _providers.Add(provider.Address, sp);
+            }
+        }
+
+        public void Dispose()
+        {
+            Trace.WriteLine("ServiceProvider Dispose");
+            foreach (var provider in _providers.Values)
+            {
+                provider.TerminatePolling();
+            }
+
+        }
+
+        private class ServiceProvider
+        {
+            private readonly object _pollMutex = new object();
+
+            private SimpleServiceDescription _ssd;
+
+            private Thread _providerPoller;
+
+            private bool _terminatePoller;
+
+
+
+            public ServiceProvider(SimpleServiceDescription providerDescription)
+            {
+                _ssd = providerDescription;
+                StartPolling();
+            }
+
+
+
+            public void TerminatePolling()
+            {
+                Trace.WriteLine("ServiceProvider Terminate polling on " + _ssd.Address);
+                // The flag is set before the pulse, so a poller woken from its wait sees it and
+                // leaves the loop. A poller that is mid-call finishes the current attempt first.
+                _terminatePoller = true;
+                lock (_pollMutex)
+                {
+                    Monitor.Pulse(_pollMutex);
+                }
+            }
+
+            private void StartPolling()
+            {
+                _providerPoller = new Thread(PollProviders);
+                _providerPoller.IsBackground = true;
+                _providerPoller.Start();
+            }
+
+
+
+            private void PollProviders()
+            {
+                // Null means nothing has been logged yet. The first result is always logged, and
+                // after that only changes between success and failure are logged.
+                bool? success = null;
+                NetworkConnectionManager nwCache = NetworkConnectionManager.InternalInstance;
+                var connProc = nwCache.CreateConnectionService(_ssd);
+                while (!_terminatePoller)
+                {
+                    try
+                    {
+                        // some bindings invalidate our channel when they cause the endpoint not found exception...
+                        var comm = ((ICommunicationObject)connProc).State;
+                        // A faulted or closed channel is replaced before the call. Created and
+                        // Opening channels are kept, since they can still open.
+                        if (comm != CommunicationState.Opened 
+                            && comm != CommunicationState.Opening 
+                            && comm != CommunicationState.Created)
+                        {
+                            connProc = nwCache.CreateConnectionService(_ssd);
+                        }
+                        // Each pass announces this process's reply address and provided services
+                        // to the manually configured server.
+                        connProc.OnExternalServerManualStart(nwCache.PrimaryReplyAddress, nwCache.ProvidedServices);
+
+                        if (!(success.HasValue && success.Value))
+                        {
+                            NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.General, "Successfully polled address: " + _ssd.Address);
+                            success = true;
+                        }
+                    }
+                    catch (EndpointNotFoundException)
+                    {
+                        if (!success.HasValue || success.Value)
+                        {
+                            NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.General, TraceEventType.Warning, "Unable to connect to {0}", _ssd.Address);
+                            success = false;
+                        }
+                    }
+                    catch (CommunicationException)
+                    {
+                        if (!success.HasValue || success.Value)
+                        {
+                            NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.General, TraceEventType.Warning, "Unable to connect to {0}", _ssd.Address);
+                            success = false;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!success.HasValue || success.Value)
+                        {
+                            NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.General, TraceEventType.Warning, "General exception {0}", ex);
+                            success = false;
+                        }
+                    }
+
+                    lock (_pollMutex)
+                    {
+                        // Waiting on the monitor lets TerminatePolling cut the interval short.
+                        Monitor.Wait(_pollMutex, _pollInterval);
+                    }
+                }
+            }
+
+        }
+    }
+}
