@@ -61,7 +61,7 @@ namespace WCFCommunications.Module.Services
 					}
 				}
 				
-				replyAddressDict.Add(externalReplyAddress.Address, externalReplyAddress);
+				replyAddressDict[externalReplyAddress.Address] = externalReplyAddress;
 			}
 		}
 

@@ -578,8 +578,10 @@ namespace WCFCommunications.Module.Services
             _heartbeatHistory.Clear();
             _heartbeatStale.Clear();
             // The diagnostic flag is copied into the JSON heartbeat service description when the
-            // listener is created.
-            WCFConfigurationManager.Default.RetrieveDescription(typeof(IHeartbeatService), MessageBinding.Json, null).DiagnosticService = _diagnosticHeartbeats;
+            // listener is created; the message handler is then hosted and announced under it.
+            var heartbeatDescription = WCFConfigurationManager.Default.RetrieveDescription(typeof(IHeartbeatService), MessageBinding.Json, null);
+            heartbeatDescription.DiagnosticService = _diagnosticHeartbeats;
+            _connectionManager.InternalAddSingletonServiceWithDescription(_messageHandler, heartbeatDescription);
             _serviceEnabled = true;
             _heartbeatListener.Start();
         }

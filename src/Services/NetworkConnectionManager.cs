@@ -165,8 +165,8 @@ namespace WCFCommunications.Module.Services
             externalForMGCPort = WCFConfigurationManager.GetSendPortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerExternalForMGCCommunications);
             internalPort = WCFConfigurationManager.GetSendPortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerInternal);
             replyToMGCPort = WCFConfigurationManager.GetSendPortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerReplyToMGCCommunications);
-            WCFConfigurationManager.Default.MGCStartReceivePort = WCFConfigurationManager.GetReceivePortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerInternal, isStartPort: true);
-            WCFConfigurationManager.Default.MGCEndReceivePort = WCFConfigurationManager.GetReceivePortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerInternal, isStartPort: false);
+            WCFConfigurationManager.Default.MGCStartReceivePort = WCFConfigurationManager.GetReceivePortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerInternal, start: true);
+            WCFConfigurationManager.Default.MGCEndReceivePort = WCFConfigurationManager.GetReceivePortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerInternal, start: false);
         }
 
         /// <summary>
@@ -396,6 +396,18 @@ namespace WCFCommunications.Module.Services
             else
             {
                 _serviceChangeHandlers.Add(typeof(TChannel), handler);
+            }
+        }
+
+        public void RegisterNetworkFaultHandler<TMessage>(EventHandler<NetworkFaultEventArgs> handler)
+        {
+            if (_networkFaultHandlers.ContainsKey(typeof(TMessage)))
+            {
+                _networkFaultHandlers[typeof(TMessage)] += handler;
+            }
+            else
+            {
+                _networkFaultHandlers.Add(typeof(TMessage), handler);
             }
         }
 
@@ -637,7 +649,7 @@ namespace WCFCommunications.Module.Services
             }
             else
             {
-                NetworkManagerUtilities.CreateServiceHost<TServiceImplementation>(description, _resourceManager, hostAll: false);
+                NetworkManagerUtilities.CreateServiceHost<TServiceImplementation>(description, _resourceManager, isExternal: false);
             }
 
             PostAddService<TServiceImplementation>(description);
@@ -651,7 +663,7 @@ namespace WCFCommunications.Module.Services
 
         internal void InternalAddSingletonServiceWithDescription<TServiceImplementation>(TServiceImplementation singleton, SimpleServiceDescription description)
         {
-            NetworkManagerUtilities.CreateServiceHost<TServiceImplementation>(description, singleton, _resourceManager, hostAll: false);
+            NetworkManagerUtilities.CreateServiceHost<TServiceImplementation>(description, singleton, _resourceManager, isExternal: false);
 
             PostAddService<TServiceImplementation>(description);
         }
@@ -686,7 +698,7 @@ namespace WCFCommunications.Module.Services
                 var subType = typeof(ISubscriptionManager<TServiceContract>);
                 subDescription.ContractTypeFullyQualifiedName = subType.AssemblyQualifiedName;
                 subDescription.ContractTypeName = subType.Name;
-                NetworkManagerUtilities.CreateServiceHost(serviceProxy.GetType(), subDescription, serviceProxy, _resourceManager, hostAll: false);
+                NetworkManagerUtilities.CreateServiceHost(serviceProxy.GetType(), subDescription, serviceProxy, _resourceManager, isExternal: false);
 
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.Information, "Created subscription manager");
             }
@@ -986,7 +998,7 @@ namespace WCFCommunications.Module.Services
             {
                 var singleton = (IGenericReceiver<TEventData>)_singletonEventHandlers[typeof(TEventData)];
                 serviceHost = NetworkManagerUtilities.CreateSingletonEventHandler(eventService, singleton,
-                    _resourceManager, hostAll: false);
+                    _resourceManager, isExternal: false);
             }
             else if (_singleCallEventHandlers.ContainsKey(typeof(TEventData)))
             {
@@ -1466,7 +1478,8 @@ namespace WCFCommunications.Module.Services
             ICollection<SimpleServiceDescription> autoConfigExtensions =
                 LoadAutoConfigurationExtensions(autoConfigMultiEndpoint.Address);
 
-            NetworkManagerUtilities.CreateServiceHost<AutoConnectionProcessor>(autoConfigUnicastEndpoint, _resourceManager, autoConfigExtensions, hostAll: false);
+            NetworkManagerUtilities.CreateServiceHost<AutoConnectionProcessor>(autoConfigUnicastEndpoint, _resourceManager, autoConfigExtensions, isExternal: false);
+            _manualProcessor = new ManualConnectionProcessor(WCFConfigurationManager.Default.RetrieveManualConnections(), WCFConfigurationManager.Default.PollInterval);
 
             NetworkDiagnosticsManager.Instance.Log(
                 String.Format("{0}: Opened multicast listener on auto configuration channel: {1}",

@@ -401,6 +401,25 @@ namespace WCFCommunications.Module.Services
             return CreateServiceHost<TEventData>(instance.GetType(), clone, instance, resourceManager, isExternal);
         }
 
+        /// <summary>
+        /// Hosts the handler type itself, so every call gets a new handler instance. Reached by
+        /// reflection from UnsafeNetworkManagerUtilities.CreateSingleCallEventHandler.
+        /// </summary>
+        internal static ServiceHost CreateSingleCallEventHandler<TEventData, TService>(SimpleServiceDescription eventService,
+            NetworkResourceManager resourceManager) where TService : IGenericReceiver<TEventData>, new()
+        {
+            SimpleServiceDescription clone = eventService.DeepClone();
+            Type serviceType = typeof(TService);
+            if (QueueOperations.IsQueueType(eventService))
+            {
+                serviceType = QueueOperations.CreateQueueReceiverWrapper<TEventData, TService>().GetType();
+                clone.ContractTypeFullyQualifiedName = typeof(IMsmqReceiver<TEventData>).AssemblyQualifiedName;
+            }
+
+            clone.InternalAddress = GenerateInternalAddress<TEventData>(WCFConfigurationManager.Default, clone).ToString();
+            return CreateServiceHost(serviceType, clone, resourceManager, null, false);
+        }
+
         internal static ServiceHost CreateUntypedEventHandler<TEventData>(Type serviceType, SimpleServiceDescription eventService,
             NetworkResourceManager resourceManager)
         {

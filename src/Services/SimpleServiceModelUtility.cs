@@ -35,6 +35,10 @@ namespace WCFCommunications.Module.Services
                 IncludeExceptionDetailInFaults = ssms.IncludeExceptionDetailInFaults,
                 BaseAddress = ssms.BaseAddress,
                 IsAutoConfigHost = ssms.IsAutoConfigHost,
+                UseCompression = ssms.UseCompression,
+                IsAutoBatch = ssms.IsAutoBatch,
+                BatchSize = ssms.BatchSize,
+                BatchInterval = ssms.BatchInterval,
             };
 
             foreach (ServiceProviderElement ep in ssms.Overrides)

@@ -271,6 +271,30 @@ namespace WCFCommunications.Module.Services
             return services;
         }
 
+        /// <summary>
+        /// One auto-configuration channel for each configured override, to be polled by hand.
+        /// </summary>
+        public IList<SimpleServiceDescription> RetrieveManualConnections()
+        {
+            SimpleServiceSection ssms = GetSimpleServiceModel();
+
+            List<SimpleServiceDescription> services = new List<SimpleServiceDescription>();
+            foreach (NetworkEndpoint endpoint in ssms.Overrides)
+            {
+                MessageBinding binding = (MessageBinding)Enum.Parse(typeof(MessageBinding), endpoint.Binding);
+                services.Add(SimpleServiceDescription.CreateMeshConfigChannelDescription(
+                    binding, endpoint.Address, binding, endpoint.Address, InstanceId, DefaultHostname, DefaultUnicastPort,
+                    ssms.HttpGetEnabled, ssms.IncludeExceptionDetailInFaults, ssms.BaseAddress));
+            }
+
+            return services;
+        }
+
+        public TimeSpan PollInterval
+        {
+            get { return GetSimpleServiceModel().PollInterval; }
+        }
+
         public string LoadDefaultMesh()
         {
             SimpleServiceSection ssms = GetSimpleServiceModel();

@@ -8,6 +8,7 @@ using System.Threading;
 using WCFCommunications.Interface.Biz_Entities;
 using WCFCommunications.Module.Biz_Entities;
 using WCFCommunications.Interface.Constants;
+using WCFCommunications.Interface.Services;
 
 namespace WCFCommunications.Module.Services.EventProxy
 {

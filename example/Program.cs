@@ -1,0 +1,128 @@
+using System;
+using System.Runtime.Serialization;
+using System.ServiceModel;
+using System.Threading;
+using WCFCommunications.Interface.Biz_Entities;
+using WCFCommunications.Interface.Constants;
+using WCFCommunications.Interface.Providers;
+using WCFCommunications.Interface.Services;
+using WCFCommunications.Module;
+using WCFCommunications.Module.Services;
+
+namespace WCFCommunications.Example
+{
+    [ServiceContract]
+    public interface ICalculator
+    {
+        [OperationContract]
+        int Add(int a, int b);
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class Calculator : ICalculator
+    {
+        public int Add(int a, int b)
+        {
+            return a + b;
+        }
+    }
+
+    [DataContract]
+    public class Tick
+    {
+        [DataMember]
+        public int Number { get; set; }
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class TickPrinter : GenericReceiver<Tick>
+    {
+        public override void Receive(string serviceId, Tick message)
+        {
+            Console.WriteLine("peer: event {0} from group '{1}'", message.Number, serviceId);
+        }
+    }
+
+    /// <summary>
+    /// "hub" is the auto-configuration host: it provides a calculator and publishes a Tick a second.
+    /// "peer" finds the hub, prints the ticks, adds two numbers on the hub and sends heartbeats.
+    /// Usage: WCFCommunications.Example.exe hub|peer [seconds]
+    /// </summary>
+    public static class Program
+    {
+        public const string ChannelUri = "http://localhost:52400/AutoConfig";
+
+        public static int Main(string[] args)
+        {
+            string role = args.Length > 0 ? args[0] : "";
+            if (role != "hub" && role != "peer")
+            {
+                Console.WriteLine("usage: WCFCommunications.Example.exe hub|peer [seconds]");
+                return 2;
+            }
+
+            INetworkConnectionManager manager = NetworkConnectionManager.Instance;
+            var section = new SimpleServiceModelSection
+            {
+                Hostname = "localhost",
+                AutoConfigurationChannelUri = ChannelUri,
+                AutoConfigurationChannelBinding = MessageBinding.Http,
+                AutoConfigurationDefaultEventBinding = MessageBinding.Http
+            };
+            manager.RegisterGlobalServiceChangeHandler((sender, e) => Console.WriteLine(e == null
+                ? role + ": auto-configuration channel not reached, retrying"
+                : role + ": " + e.ContractType.Name + " " + e.Status + " in " + e.ProcessName));
+
+            if (role == "hub")
+            {
+                section.IsAutoConfigHost = true;
+                section.AutoConfigurationDefaultPort = 52401;
+                AddService(section, manager.GetContractName(typeof(ICalculator)), MessageBinding.NetTcp, "net.tcp://localhost:52402/Calculator");
+                AddService(section, manager.GetContractName(typeof(IGenericReceiver<Tick>)), MessageBinding.Http, "http://localhost:52403/Ticks");
+                AddService(section, manager.GetContractName(typeof(IHeartbeatService)), MessageBinding.Http, "http://localhost:52404/Heartbeat");
+                manager.ManuallyReigsterConfigSection(section);
+                manager.AddService<ICalculator, Calculator>(new Calculator());
+                manager.AddService<IGenericReceiver<Tick>>(ServiceMessageModel.EventModel);
+                manager.OnServiceHeartbeat += (sender, beat) => Console.WriteLine("hub: heartbeat from {0}, status {1}", beat.InstanceId, beat.Status);
+            }
+            else
+            {
+                section.HeartbeatInterval = TimeSpan.FromSeconds(1);
+                manager.ManuallyReigsterConfigSection(section);
+                manager.AddEventHandler<IGenericReceiver<Tick>, TickPrinter>(new TickPrinter());
+                manager.RegisterServiceChangeHandler<ICalculator>((sender, e) =>
+                {
+                    if (e.Status == ConnectionStatus.Connected)
+                    {
+                        Console.WriteLine("peer: 2 + 3 = {0}", manager.RequestService<ICalculator>().Add(2, 3));
+                    }
+                });
+            }
+
+            manager.Start();
+            Console.WriteLine("{0}: started", role);
+
+            DateTime end = args.Length > 1 ? DateTime.Now.AddSeconds(int.Parse(args[1])) : DateTime.MaxValue;
+            Thread input = new Thread(() => Console.ReadLine()) { IsBackground = true };
+            input.Start();
+            for (int number = 1; DateTime.Now < end && (args.Length > 1 || input.IsAlive); number++)
+            {
+                Thread.Sleep(1000);
+                var publisher = manager.RequestEventProvider<IGenericReceiver<Tick>>();
+                if (publisher != null)
+                {
+                    publisher.Receive("hub", new Tick { Number = number });
+                }
+            }
+
+            manager.Stop();
+            Console.WriteLine("{0}: stopped", role);
+            return 0;
+        }
+
+        private static void AddService(SimpleServiceModelSection section, string contractName, MessageBinding binding, string address)
+        {
+            section.Services.Add(new SimpleServiceModelConfigElement { Name = contractName, Binding = binding, Address = address, InternalAddress = address });
+        }
+    }
+}
