@@ -79,7 +79,7 @@ namespace WCFCommunications.Example
                 section.AutoConfigurationDefaultPort = 52401;
                 AddService(section, manager.GetContractName(typeof(ICalculator)), MessageBinding.NetTcp, "net.tcp://localhost:52402/Calculator");
                 AddService(section, manager.GetContractName(typeof(IGenericReceiver<Tick>)), MessageBinding.Http, "http://localhost:52403/Ticks");
-                AddService(section, manager.GetContractName(typeof(IHeartbeatService)), MessageBinding.Http, "http://localhost:52404/Heartbeat");
+                AddService(section, manager.GetContractName(typeof(IHeartbeatService)), MessageBinding.NetTcp, "net.tcp://localhost:52404/Heartbeat");
                 manager.ManuallyReigsterConfigSection(section);
                 manager.AddService<ICalculator, Calculator>(new Calculator());
                 manager.AddService<IGenericReceiver<Tick>>(ServiceMessageModel.EventModel);

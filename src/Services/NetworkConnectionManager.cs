@@ -90,7 +90,7 @@ namespace WCFCommunications.Module.Services
 
         internal ICollection<SimpleServiceDescription> ProvidedServices
         {
-            get { return _providedServices.Values; }
+            get { lock (_providedServices) { return new List<SimpleServiceDescription>(_providedServices.Values); } }
         }
 
         public SimpleServiceDescription PrimaryReplyAddress
@@ -111,7 +111,7 @@ namespace WCFCommunications.Module.Services
 
         internal ICollection<LinkedList<SimpleServiceDescription>> AvailableServices
         {
-            get { return _availableServices.Values; }
+            get { lock (_availableServices) { return new List<LinkedList<SimpleServiceDescription>>(_availableServices.Values); } }
         }
 
         public bool IfReestablishConnectionOnFault

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.Threading;
+using WCFCommunications.Example;
+using WCFCommunications.Interface.Biz_Entities;
+using WCFCommunications.Interface.Constants;
+using WCFCommunications.Interface.Services;
+using WCFCommunications.Module;
+using WCFCommunications.Module.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WCFCommunications.Tests
+{
+    [ServiceContract]
+    public interface IDoubler
+    {
+        [OperationContract]
+        int Double(int value);
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class Doubler : IDoubler
+    {
+        public int Double(int value) { return value * 2; }
+    }
+
+    [ServiceContract]
+    public interface IEcho
+    {
+        [OperationContract]
+        string Echo(string text);
+    }
+
+    public class Echo : IEcho
+    {
+        string IEcho.Echo(string text) { return text; }
+    }
+
+    [ServiceContract]
+    public interface ITagger
+    {
+        [OperationContract]
+        string Tag(string text);
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class Tagger : ITagger
+    {
+        public string Tag(string text) { return "#" + text; }
+    }
+
+    [ServiceContract]
+    public interface IChatCallback
+    {
+        [OperationContract(IsOneWay = true)]
+        void Said(string text);
+    }
+
+    [ServiceContract(CallbackContract = typeof(IChatCallback))]
+    public interface IChat
+    {
+        [OperationContract(IsOneWay = true)]
+        void Say(string text);
+    }
+
+    public class Chat : IChat
+    {
+        public void Say(string text)
+        {
+            OperationContext.Current.GetCallbackChannel<IChatCallback>().Said("heard " + text);
+        }
+    }
+
+    public class ChatListener : IChatCallback
+    {
+        public readonly BlockingCollection<string> Heard = new BlockingCollection<string>();
+        public void Said(string text) { Heard.Add(text); }
+    }
+
+    [DataContract]
+    public class Reading
+    {
+        [DataMember]
+        public int Value { get; set; }
+    }
+
+    /// <summary>Single-call handler: the host makes one per call.</summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
+    public class ReadingHandler : GenericReceiver<Reading>
+    {
+        public static readonly ConcurrentQueue<int> Values = new ConcurrentQueue<int>();
+        public static int Instances;
+
+        public ReadingHandler() { Interlocked.Increment(ref Instances); }
+
+        public override void Receive(string serviceId, Reading message) { Values.Enqueue(message.Value); }
+    }
+
+    /// <summary>Singleton handler that records what arrives and through which operation.</summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class Collector<T> : GenericReceiver<T>
+    {
+        public readonly ConcurrentQueue<T> Received = new ConcurrentQueue<T>();
+        public readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
+
+        public override void Receive(string serviceId, T message) { Received.Enqueue(message); }
+
+        public override void BatchReceive(string serviceId, ICollection<T> compoundMessage)
+        {
+            Calls.Enqueue("Batch" + compoundMessage.Count);
+            base.BatchReceive(serviceId, compoundMessage);
+        }
+
+        public override void CompressedReceive(string serviceId, byte[] message)
+        {
+            Calls.Enqueue("Compressed");
+            base.CompressedReceive(serviceId, message);
+        }
+
+        public override void CompressedBatchReceive(string serviceId, byte[] message)
+        {
+            Calls.Enqueue("CompressedBatch");
+            base.CompressedBatchReceive(serviceId, message);
+        }
+    }
+
+    public class LogCollector : INetworkDiagnosticsLogging
+    {
+        public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+        public void WriteLog(string message, TraceEventType level) { Lines.Enqueue(message); }
+        public bool Has(string part) { return Lines.Any(l => l.Contains(part)); }
+    }
+
+    /// <summary>
+    /// An example program run under mono, its output collected line by line.
+    /// </summary>
+    public sealed class ExampleProcess : IDisposable
+    {
+        private readonly Process _process;
+        public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+
+        public ExampleProcess(string role, int seconds)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WCFCommunications.Example.exe");
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + role + " " + seconds)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardInput = true
+            });
+            _process.OutputDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
+            _process.BeginOutputReadLine();
+        }
+
+        public bool Has(string part) { return Lines.Any(l => l.Contains(part)); }
+
+        public bool WaitForExit(int milliseconds) { return _process.WaitForExit(milliseconds); }
+
+        public int ExitCode { get { return _process.ExitCode; } }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill();
+                _process.WaitForExit(10000);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The test process's one connection manager, configured by this assembly's config file: it
+    /// starts before the example hub runs, so the first auto-configuration fails, then finds the
+    /// hub. It provides services and an event publisher of its own, and announces them to itself
+    /// through its secondary configuration listener, as another process would.
+    /// </summary>
+    public sealed class NetworkFixture : IDisposable
+    {
+        public readonly LogCollector Log = new LogCollector();
+        public readonly ConcurrentQueue<ServiceStatusEventArgs> GlobalChanges = new ConcurrentQueue<ServiceStatusEventArgs>();
+        public readonly ConcurrentQueue<ServiceStatusEventArgs> CalculatorChanges = new ConcurrentQueue<ServiceStatusEventArgs>();
+        public readonly ConcurrentQueue<HeartbeatMessage> Heartbeats = new ConcurrentQueue<HeartbeatMessage>();
+        public readonly Collector<Tick> Ticks = new Collector<Tick>();
+        public readonly ChatListener ChatListener = new ChatListener();
+        public readonly ExampleProcess Peer;
+        public readonly ExampleProcess Hub;
+
+        public NetworkFixture()
+        {
+            var manager = NetworkConnectionManager.Instance;
+            manager.RemoteAddress = "127.0.0.1";
+            manager.RegisterGlobalServiceChangeHandler((s, e) => GlobalChanges.Enqueue(e));
+            manager.RegisterServiceChangeHandler<ICalculator>((s, e) => CalculatorChanges.Enqueue(e));
+            manager.OnServiceHeartbeat += (s, m) => Heartbeats.Enqueue(m);
+            manager.RegisterCallback<IChat>(ChatListener);
+
+            manager.AddService(new Doubler(), typeof(Doubler));
+            manager.AddService(ServiceMessageModel.Simplex, typeof(Echo));
+            manager.AddService<ITagger, Tagger>(new Tagger(), "fixed");
+            manager.AddService<Chat>(ServiceMessageModel.Duplex);
+            manager.AddService<IGenericReceiver<Reading>>(ServiceMessageModel.EventModel);
+            manager.AddEventHandler<IGenericReceiver<Tick>, Collector<Tick>>(Ticks);
+            manager.AddEventHandler<IGenericReceiver<Reading>, ReadingHandler>();
+
+            manager.Start(Log);
+            Wait.For(() => GlobalChanges.Contains(null), "the global handler to hear that the channel is not reached");
+
+            Peer = new ExampleProcess("peer", 300);
+            Wait.For(() => Peer.Has("not reached"), "the peer to miss the hub");
+            Hub = new ExampleProcess("hub", 300);
+            Wait.For(() => manager.RequestGroupId<ICalculator>() != null, "the hub's calculator");
+
+            var secondary = WCFConfigurationManager.Default.RetrieveConfigurationListeners()[0].ToExternalEndpoint();
+            var listener = new ChannelFactory<IAutoConnectable>(secondary).CreateChannel();
+            Assert.Equal(4, listener.TestAutoConnector());
+            var announcer = SimpleServiceDescription.CreateTargetedConfigChannelDescription("net.tcp://localhost:52429/Announcer", "announcer", "localhost", 52429, false, false, null);
+            listener.OnExternalServiceChange(announcer, NetworkConnectionManager.InternalInstance.ProvidedServices.ToList());
+            Wait.For(() => manager.RequestGroupId<IChat>() != null && NetworkConnectionManager.InternalInstance.DesiredServices.ContainsKey(typeof(Reading)),
+                "this process's own services, announced to its secondary listener");
+        }
+
+        public void Dispose()
+        {
+            System.IO.File.WriteAllLines("/tmp/ncm.log", Log.Lines.Where(l => !l.Contains("On configuration endpoint creation")));
+            NetworkConnectionManager.Instance.Stop();
+            Peer.Dispose();
+            Hub.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Network")]
+    public class NetworkCollection : ICollectionFixture<NetworkFixture>
+    {
+    }
+
+    public static class Wait
+    {
+        public static void For(Func<bool> condition, string what, int seconds = 60)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                {
+                    throw new TimeoutException("Timed out waiting for " + what);
+                }
+                Thread.Sleep(100);
+            }
+        }
+    }
+}

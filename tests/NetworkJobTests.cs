@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.ServiceModel;
+using WCFCommunications.Example;
+using WCFCommunications.Interface.Biz_Entities;
+using WCFCommunications.Interface.Constants;
+using WCFCommunications.Interface.Services;
+using WCFCommunications.Module.Services;
+using Xunit;
+
+namespace WCFCommunications.Tests
+{
+    /// <summary>
+    /// The jobs a caller uses, run through NetworkConnectionManager.Instance against the example
+    /// hub and peer and against this process's own services.
+    /// </summary>
+    [Collection("Network")]
+    public class NetworkJobTests
+    {
+        private readonly NetworkFixture _network;
+        private readonly Interface.Providers.INetworkConnectionManager _manager = NetworkConnectionManager.Instance;
+
+        public NetworkJobTests(NetworkFixture network)
+        {
+            _network = network;
+        }
+
+        [Fact]
+        public void SettingsComeFromTheConfigFile()
+        {
+            Assert.Equal("localhost", WCFConfigurationManager.Default.DefaultHostname);
+            Assert.Equal(52420, WCFConfigurationManager.Default.DefaultUnicastPort);
+            Assert.Equal(TimeSpan.FromSeconds(1), WCFConfigurationManager.Default.HeartbeatInterval);
+            Assert.Equal(52500, _manager.MLSInternalPort);
+            Assert.Equal("http://localhost:52400/AutoConfig", WCFConfigurationManager.Default.RetrieveManualConnections().Single().Address);
+        }
+
+        [Fact]
+        public void ExamplePeerAndHubFindEachOtherAfterTheHubWasUnreachable()
+        {
+            Wait.For(() => _network.Peer.Has("peer: 2 + 3 = 5"), "the peer's sum");
+            Wait.For(() => _network.Peer.Has("peer: event"), "an event at the peer");
+            Wait.For(() => _network.Hub.Has("hub: heartbeat from"), "a heartbeat at the hub");
+            Assert.True(_network.Peer.Lines.ToList().FindIndex(l => l.Contains("not reached")) < _network.Peer.Lines.ToList().FindIndex(l => l.Contains("2 + 3")));
+        }
+
+        [Fact]
+        public void StartWithoutTheHubTellsTheGlobalHandlerThenTheRetryThreadConnects()
+        {
+            var changes = _network.GlobalChanges.ToList();
+            Assert.Null(changes[0]);
+            Assert.Contains(changes, c => c != null && c.ContractType == typeof(ICalculator) && c.Status == ConnectionStatus.Connected);
+        }
+
+        [Fact]
+        public void ProvidedServicesAreReachedThroughTheirOverloads()
+        {
+            Assert.Equal(8, _manager.RequestService<IDoubler>().Double(4));
+            Assert.Equal("hi", _manager.RequestService<IEcho>().Echo("hi"));
+            var tagger = _manager.RequestService<ITagger>("fixed");
+            // Mono's HTTP request channel cannot wait the TimeSpan.MaxValue operation timeout that proxies get.
+            ((IContextChannel)tagger).OperationTimeout = TimeSpan.FromSeconds(30);
+            Assert.Equal("#x", tagger.Tag("x"));
+            Assert.Null(_manager.RequestService<ITagger>("other"));
+            Assert.Equal("fixed", _manager.RequestGroupId<ITagger>());
+        }
+
+        [Fact]
+        public void RequestServiceReturnsAWorkingProxyOrNull()
+        {
+            Assert.Equal(5, _manager.RequestService<ICalculator>().Add(2, 3));
+            Assert.Equal(7, _manager.RequestService<ICalculator>(string.Empty, TimeSpan.FromSeconds(20)).Add(3, 4));
+            Assert.Equal(9, _manager.RequestService<ICalculator>(TimeSpan.FromSeconds(20)).Add(4, 5));
+            Assert.Equal(string.Empty, _manager.RequestGroupId<ICalculator>());
+            Assert.Null(_manager.RequestService<ICalculator>("elsewhere"));
+            Assert.Null(_manager.RequestService<IDummyCallback>());
+            Assert.Null(_manager.RequestGroupId<IDummyCallback>());
+        }
+
+        [Fact]
+        public void RemoteAddressIsUsedToReachTheHub()
+        {
+            var calculator = _manager.RequestService<ICalculator>();
+            Assert.Equal("127.0.0.1", ((IClientChannel)calculator).RemoteAddress.Uri.Host);
+            Assert.Equal(3, calculator.Add(1, 2));
+        }
+
+        [Fact]
+        public void DuplexServiceCallsBackTheRegisteredCallback()
+        {
+            _manager.RequestService<IChat>().Say("hello");
+            string heard;
+            Assert.True(_network.ChatListener.Heard.TryTake(out heard, 30000));
+            Assert.Equal("heard hello", heard);
+        }
+
+        [Fact]
+        public void EventProviderDeliversToEverySubscriber()
+        {
+            var provider = _manager.RequestEventProvider<IGenericReceiver<Reading>>();
+            var second = new Collector<Reading>();
+            ((ISubscriptionManager<IGenericReceiver<Reading>>)provider).Subscribe(EventHosting.Host(second, "http://localhost:52430/Second"));
+
+            provider.Receive("readings", new Reading { Value = 101 });
+            provider.BatchReceive("readings", new List<Reading> { new Reading { Value = 102 }, new Reading { Value = 103 } });
+
+            Wait.For(() => new[] { 101, 102, 103 }.All(ReadingHandler.Values.Contains), "the single-call handler's readings");
+            Wait.For(() => second.Received.Count == 3, "the second subscriber's readings");
+            Assert.Contains("Batch2", second.Calls);
+            Assert.Equal("readings", _manager.RequestEventProviderGroupId<IGenericReceiver<Reading>>());
+        }
+
+        [Fact]
+        public void SingletonAndSingleCallHandlersReceiveEvents()
+        {
+            Wait.For(() => _network.Ticks.Received.Count > 0, "a tick from the hub at the singleton handler");
+            int before = ReadingHandler.Instances;
+            var provider = _manager.RequestEventProvider<IGenericReceiver<Reading>>();
+            provider.Receive("readings", new Reading { Value = 201 });
+            provider.Receive("readings", new Reading { Value = 202 });
+            Wait.For(() => ReadingHandler.Values.Contains(201) && ReadingHandler.Values.Contains(202), "both readings");
+            Assert.True(ReadingHandler.Instances >= before + 2);
+        }
+
+        [Fact]
+        public void ServiceChangesReachTheContractAndGlobalHandlers()
+        {
+            Assert.Contains(_network.CalculatorChanges, c => c.Status == ConnectionStatus.Connected && c.ContractType == typeof(ICalculator));
+            Assert.Contains(_network.GlobalChanges, c => c != null && c.ContractType == typeof(IGenericReceiver<Tick>));
+        }
+
+        [Fact]
+        public void HeartbeatsCarryTheStatusAndResubscribeADroppedSubscriber()
+        {
+            _manager.SetServiceStatus(ServiceStatus.Degraded);
+            try
+            {
+                Wait.For(() => _network.Heartbeats.Any(h => h.Status == ServiceStatus.Degraded && h.InstanceId == WCFConfigurationManager.Default.InstanceId), "a degraded heartbeat");
+            }
+            finally
+            {
+                _manager.SetServiceStatus(ServiceStatus.Healthy);
+            }
+
+            var provider = _manager.RequestEventProvider<IGenericReceiver<Reading>>();
+            var handler = NetworkConnectionManager.InternalInstance.DesiredServices[typeof(Reading)];
+            ((ISubscriptionManager<IGenericReceiver<Reading>>)provider).Unsubscribe(handler);
+            Wait.For(() => _network.Log.Has("reconnecting to " + handler), "the heartbeat to subscribe the handler again");
+            provider.Receive("readings", new Reading { Value = 301 });
+            Wait.For(() => ReadingHandler.Values.Contains(301), "a reading after the new subscription");
+        }
+
+        [Fact]
+        public void OverrideIsPolledAndAnswered()
+        {
+            Wait.For(() => _network.Log.Has("Successfully polled address: http://localhost:52400/AutoConfig"), "a successful poll");
+            System.Threading.Thread.Sleep(3000);
+            var afterSuccess = _network.Log.Lines.SkipWhile(l => !l.Contains("Successfully polled")).ToList();
+            Assert.DoesNotContain(afterSuccess, l => l.Contains("Unable to connect to http://localhost:52400/AutoConfig") || l.Contains("General exception"));
+        }
+
+        [Fact]
+        public void RegisteredNetworkFaultHandlerIsCalled()
+        {
+            NetworkFaultEventArgs fault = null;
+            _manager.RegisterNetworkFaultHandler<Tick>((s, e) => fault = e);
+            _manager.FireNetworkFaultEvent<Tick>("ticks");
+            Assert.Equal(typeof(Tick), fault.MessageType);
+            Assert.Equal("ticks", fault.GroupId);
+        }
+
+        [Fact]
+        public void PerformanceCountersReportTheQueueSize()
+        {
+            _manager.EnablePerformanceCounters();
+            using (var counter = new PerformanceCounter("WCF Messaging", "Current Queue Size", "Reading", false))
+            {
+                counter.RawValue = 999;
+                _manager.RequestEventProvider<IGenericReceiver<Reading>>().Receive("readings", new Reading { Value = 401 });
+                Wait.For(() => counter.RawValue != 999, "the queue size report");
+            }
+        }
+
+        [Fact]
+        public void DelegateIsRegisteredAndRetrieved()
+        {
+            CanBroadcast canBroadcast = () => true;
+            _manager.RegisterDelegate(canBroadcast);
+            Assert.Same(canBroadcast, _manager.RetrieveDelegateHandler<CanBroadcast>());
+            Assert.Null(_manager.RetrieveDelegateHandler<Func<int>>());
+        }
+    }
+}
