@@ -122,7 +122,8 @@ namespace WCFCommunications.Example
 
         private static void AddService(SimpleServiceModelSection section, string contractName, MessageBinding binding, string address)
         {
-            section.Services.Add(new SimpleServiceModelConfigElement { Name = contractName, Binding = binding, Address = address, InternalAddress = address });
+            // Every heartbeat opens a session of its own, so the default session limit is soon reached.
+            section.Services.Add(new SimpleServiceModelConfigElement { Name = contractName, Binding = binding, Address = address, InternalAddress = address, MaxConcurrentConnections = 1000 });
         }
     }
 }

@@ -343,6 +343,8 @@ namespace WCFCommunications.Module.Services
                             if (!_lastError.ContainsKey(heartbeatInfo.GroupId) || DateTime.Now.Subtract(_lastError[heartbeatInfo.GroupId].LastError) > _lastError[heartbeatInfo.GroupId].BackoffSpan)
                             {
                                 heartbeatProxy.Heartbeat(heartbeatMessage);
+                                // Each beat gets a proxy of its own; an open one would hold a session on the peer.
+                                ((ICommunicationObject)heartbeatProxy).Close();
                                 _logOnError[heartbeatInfo.GroupId] = true;
                                 // A successful send clears the backoff, so the next failure starts
                                 // again at 10 seconds.
