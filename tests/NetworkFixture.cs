@@ -155,10 +155,13 @@ namespace WCFCommunications.Tests
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
                 RedirectStandardInput = true
             });
             _process.OutputDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
+            _process.ErrorDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
             _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
         }
 
         public bool Has(string part) { return Lines.Any(l => l.Contains(part)); }
@@ -196,6 +199,8 @@ namespace WCFCommunications.Tests
 
         public NetworkFixture()
         {
+            // Mono adds pool threads slowly, and every open WCF session holds one.
+            ThreadPool.SetMinThreads(64, 64);
             var manager = NetworkConnectionManager.Instance;
             manager.RemoteAddress = "127.0.0.1";
             manager.RegisterGlobalServiceChangeHandler((s, e) => GlobalChanges.Enqueue(e));
