@@ -235,7 +235,6 @@ namespace WCFCommunications.Tests
 
         public void Dispose()
         {
-            System.IO.File.WriteAllLines("/tmp/ncm.log", Log.Lines.Where(l => !l.Contains("On configuration endpoint creation")));
             NetworkConnectionManager.Instance.Stop();
             Peer.Dispose();
             Hub.Dispose();
