@@ -170,6 +170,16 @@ namespace WCFCommunications.Tests
 
         public int ExitCode { get { return _process.ExitCode; } }
 
+        /// <summary>The thread that retries auto-configuration and parks once it got through.</summary>
+        public static Thread DetectThread
+        {
+            get
+            {
+                return (Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .GetValue(NetworkConnectionManager.InternalInstance);
+            }
+        }
+
         public void Dispose()
         {
             if (!_process.HasExited)
@@ -201,6 +211,8 @@ namespace WCFCommunications.Tests
         {
             // Mono adds pool threads slowly, and every open WCF session holds one.
             ThreadPool.SetMinThreads(64, 64);
+            // Mono queues HTTP requests beyond two per server, also behind requests that never end.
+            System.Net.ServicePointManager.DefaultConnectionLimit = 64;
             var manager = NetworkConnectionManager.Instance;
             manager.RemoteAddress = "127.0.0.1";
             manager.RegisterGlobalServiceChangeHandler((s, e) => GlobalChanges.Enqueue(e));
@@ -223,6 +235,7 @@ namespace WCFCommunications.Tests
             Wait.For(() => Peer.Has("not reached"), "the peer to miss the hub");
             Hub = new ExampleProcess("hub", 300);
             Wait.For(() => manager.RequestGroupId<ICalculator>() != null, "the hub's calculator");
+            Wait.For(() => (DetectThread.ThreadState & System.Threading.ThreadState.Suspended) != 0, "the retry thread to announce this process and park", 120);
 
             var secondary = WCFConfigurationManager.Default.RetrieveConfigurationListeners()[0].ToExternalEndpoint();
             var listener = new ChannelFactory<IAutoConnectable>(secondary).CreateChannel();
@@ -231,6 +244,16 @@ namespace WCFCommunications.Tests
             listener.OnExternalServiceChange(announcer, NetworkConnectionManager.InternalInstance.ProvidedServices.ToList());
             Wait.For(() => manager.RequestGroupId<IChat>() != null && NetworkConnectionManager.InternalInstance.DesiredServices.ContainsKey(typeof(Reading)),
                 "this process's own services, announced to its secondary listener");
+        }
+
+        /// <summary>The thread that retries auto-configuration and parks once it got through.</summary>
+        public static Thread DetectThread
+        {
+            get
+            {
+                return (Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .GetValue(NetworkConnectionManager.InternalInstance);
+            }
         }
 
         public void Dispose()

@@ -52,6 +52,7 @@ namespace WCFCommunications.Tests
             var changes = _network.GlobalChanges.ToList();
             Assert.Null(changes[0]);
             Assert.Contains(changes, c => c != null && c.ContractType == typeof(ICalculator) && c.Status == ConnectionStatus.Connected);
+            Assert.Equal(System.Threading.ThreadState.Suspended | System.Threading.ThreadState.Background, NetworkFixture.DetectThread.ThreadState);
         }
 
         [Fact]
