@@ -61,6 +61,9 @@ namespace WCFCommunications.Example
                 return 2;
             }
 
+            // Each reply to an announcement holds a pool thread while its duplex channel closes,
+            // and Mono adds pool threads slowly.
+            ThreadPool.SetMinThreads(32, 32);
             INetworkConnectionManager manager = NetworkConnectionManager.Instance;
             var section = new SimpleServiceModelSection
             {

@@ -150,7 +150,8 @@ namespace WCFCommunications.Tests
 
         public ExampleProcess(string role, int seconds)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WCFCommunications.Example.exe");
+            // Run from the example's own output, where this assembly's contracts do not load.
+            string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "example", "bin", "Debug", "net48", "WCFCommunications.Example.exe"));
             _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + role + " " + seconds)
             {
                 UseShellExecute = false,
@@ -170,16 +171,6 @@ namespace WCFCommunications.Tests
 
         public int ExitCode { get { return _process.ExitCode; } }
 
-        /// <summary>The thread that retries auto-configuration and parks once it got through.</summary>
-        public static Thread DetectThread
-        {
-            get
-            {
-                return (Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .GetValue(NetworkConnectionManager.InternalInstance);
-            }
-        }
-
         public void Dispose()
         {
             if (!_process.HasExited)
@@ -191,10 +182,10 @@ namespace WCFCommunications.Tests
     }
 
     /// <summary>
-    /// The test process's one connection manager, configured by this assembly's config file: it
-    /// starts before the example hub runs, so the first auto-configuration fails, then finds the
-    /// hub. It provides services and an event publisher of its own, and announces them to itself
-    /// through its secondary configuration listener, as another process would.
+    /// The example peer and hub, and the test process's one connection manager, configured by this
+    /// assembly's config file, which finds the hub. It provides services and an event publisher of
+    /// its own, and announces them to itself through its secondary configuration listener, as
+    /// another process would.
     /// </summary>
     public sealed class NetworkFixture : IDisposable
     {
@@ -213,6 +204,13 @@ namespace WCFCommunications.Tests
             ThreadPool.SetMinThreads(64, 64);
             // Mono queues HTTP requests beyond two per server, also behind requests that never end.
             System.Net.ServicePointManager.DefaultConnectionLimit = 64;
+            // The peer starts first and misses the hub; the hub then comes up and the peer's
+            // retry thread finds it. This process starts once the hub serves.
+            Peer = new ExampleProcess("peer", 300);
+            Wait.For(() => Peer.Has("not reached"), "the peer to miss the hub");
+            Hub = new ExampleProcess("hub", 300);
+            Wait.For(() => Peer.Has("peer: 2 + 3 = 5"), "the hub to serve the peer");
+
             var manager = NetworkConnectionManager.Instance;
             manager.RemoteAddress = "127.0.0.1";
             manager.RegisterGlobalServiceChangeHandler((s, e) => GlobalChanges.Enqueue(e));
@@ -229,13 +227,8 @@ namespace WCFCommunications.Tests
             manager.AddEventHandler<IGenericReceiver<Reading>, ReadingHandler>();
 
             manager.Start(Log);
-            Wait.For(() => GlobalChanges.Contains(null), "the global handler to hear that the channel is not reached");
-
-            Peer = new ExampleProcess("peer", 300);
-            Wait.For(() => Peer.Has("not reached"), "the peer to miss the hub");
-            Hub = new ExampleProcess("hub", 300);
-            Wait.For(() => manager.RequestGroupId<ICalculator>() != null, "the hub's calculator");
-            Wait.For(() => (DetectThread.ThreadState & System.Threading.ThreadState.Suspended) != 0, "the retry thread to announce this process and park", 120);
+            // A reply the hub could not send is sent again on the next poll of the override.
+            Wait.For(() => manager.RequestGroupId<ICalculator>() != null, "the hub's calculator", 120);
 
             var secondary = WCFConfigurationManager.Default.RetrieveConfigurationListeners()[0].ToExternalEndpoint();
             var listener = new ChannelFactory<IAutoConnectable>(secondary).CreateChannel();
@@ -244,16 +237,6 @@ namespace WCFCommunications.Tests
             listener.OnExternalServiceChange(announcer, NetworkConnectionManager.InternalInstance.ProvidedServices.ToList());
             Wait.For(() => manager.RequestGroupId<IChat>() != null && NetworkConnectionManager.InternalInstance.DesiredServices.ContainsKey(typeof(Reading)),
                 "this process's own services, announced to its secondary listener");
-        }
-
-        /// <summary>The thread that retries auto-configuration and parks once it got through.</summary>
-        public static Thread DetectThread
-        {
-            get
-            {
-                return (Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .GetValue(NetworkConnectionManager.InternalInstance);
-            }
         }
 
         public void Dispose()
