@@ -9,6 +9,8 @@ using WCFCommunications.Interface.Constants;
 using WCFCommunications.Interface.Services;
 using WCFCommunications.Module.Services;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace WCFCommunications.Tests
 {
@@ -16,7 +18,17 @@ namespace WCFCommunications.Tests
     /// The jobs a caller uses, run through NetworkConnectionManager.Instance against the example
     /// hub and peer and against this process's own services.
     /// </summary>
+    /// <summary>Runs the test that stops the connection manager after all the others.</summary>
+    public class StopLastOrderer : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+        {
+            return testCases.OrderBy(t => t.TestMethod.Method.Name == "StopAnnouncesTheStopToTheHub");
+        }
+    }
+
     [Collection("Network")]
+    [TestCaseOrderer("WCFCommunications.Tests.StopLastOrderer", "WCFCommunications.Tests")]
     public class NetworkJobTests
     {
         private readonly NetworkFixture _network;
@@ -174,6 +186,23 @@ namespace WCFCommunications.Tests
                 _manager.RequestEventProvider<IGenericReceiver<Reading>>().Receive("readings", new Reading { Value = 401 });
                 Wait.For(() => counter.RawValue != 999, "the queue size report");
             }
+        }
+
+        [Fact]
+        public void StopAnnouncesTheStopToTheHub()
+        {
+            _manager.Stop();
+            Assert.Null(_manager.RequestGroupId<ICalculator>());
+
+            // The hub answers a new peer's announcement by replying to every process it knows;
+            // this process's reply host is still open (Mono cannot close it), so only the stop
+            // announcement keeps the hub's services from coming back.
+            using (var latePeer = new ExampleProcess("peer", 30))
+            {
+                Wait.For(() => latePeer.Has("peer: 2 + 3 = 5"), "a later peer to reach the hub");
+                System.Threading.Thread.Sleep(3000);
+            }
+            Assert.Null(_manager.RequestGroupId<ICalculator>());
         }
 
         [Fact]
