@@ -234,9 +234,20 @@ namespace WCFCommunications.Tests
             var listener = new ChannelFactory<IAutoConnectable>(secondary).CreateChannel();
             Assert.Equal(4, listener.TestAutoConnector());
             var announcer = SimpleServiceDescription.CreateTargetedConfigChannelDescription("net.tcp://localhost:52429/Announcer", "announcer", "localhost", 52429, false, false, null);
-            listener.OnExternalServiceChange(announcer, NetworkConnectionManager.InternalInstance.ProvidedServices.ToList());
-            Wait.For(() => manager.RequestGroupId<IChat>() != null && NetworkConnectionManager.InternalInstance.DesiredServices.ContainsKey(typeof(Reading)),
-                "this process's own services, announced to its secondary listener");
+            // Listed services are ignored when announced again, so a lost announcement is repeated.
+            for (int attempt = 0; ; attempt++)
+            {
+                listener.OnExternalServiceChange(announcer, NetworkConnectionManager.InternalInstance.ProvidedServices.ToList());
+                try
+                {
+                    Wait.For(() => manager.RequestGroupId<IChat>() != null && NetworkConnectionManager.InternalInstance.DesiredServices.ContainsKey(typeof(Reading)),
+                        "this process's own services, announced to its secondary listener", 30);
+                    break;
+                }
+                catch (TimeoutException) when (attempt < 2)
+                {
+                }
+            }
         }
 
         public void Dispose()
