@@ -88,13 +88,20 @@ namespace WCFCommunications.Tests
         {
             // MSMQ cannot run under Mono: the writer's channel is replaced by the reader it would reach.
             var handler = new Collector<Sample>();
-            var writer = (MulticastQueueEventProxy<IGenericReceiver<Sample>, Sample>)FormatterServices.GetUninitializedObject(typeof(MulticastQueueEventProxy<IGenericReceiver<Sample>, Sample>));
-            typeof(MulticastQueueEventProxy<IGenericReceiver<Sample>, Sample>).GetField("_remoteProxy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(writer, QueueOperations.CreateQueueReceiverWrapper(handler));
-
-            writer.Receive("queue", new Sample { Text = "queued" });
-
+            Writer(QueueOperations.CreateQueueReceiverWrapper(handler)).Receive("queue", new Sample { Text = "queued" });
             Assert.Equal("queued", handler.Received.Single().Text);
+
+            // A single-call handler is made for the message.
+            Writer(QueueOperations.CreateQueueReceiverWrapper<Reading, ReadingHandler>()).Receive("queue", new Reading { Value = -1 });
+            Assert.Contains(-1, ReadingHandler.Values);
+        }
+
+        private static MulticastQueueEventProxy<IGenericReceiver<M>, M> Writer<M>(IMsmqReceiver<M> reader)
+        {
+            var writer = (MulticastQueueEventProxy<IGenericReceiver<M>, M>)FormatterServices.GetUninitializedObject(typeof(MulticastQueueEventProxy<IGenericReceiver<M>, M>));
+            typeof(MulticastQueueEventProxy<IGenericReceiver<M>, M>).GetField("_remoteProxy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(writer, reader);
+            return writer;
         }
     }
 

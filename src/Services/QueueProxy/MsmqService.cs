@@ -10,12 +10,17 @@ namespace WCFCommunications.Module.Services.QueueProxy
     using WCFCommunications.Interface.Services;
 
     /// <summary>
-    /// Builds a new TService for every batch. Single messages are accepted and dropped.
+    /// Builds a new TService for every message and every batch.
     /// </summary>
     public class MsmqReceiver<TEventData, TService> : IMsmqReceiver<TEventData> where TService : IGenericReceiver<TEventData>, new()
     {
         public void OnReceipt(MsmqMessage<string> message)
         {
+            DataContractSerializer serializer = new DataContractSerializer(typeof(ReceiveParameters<TEventData>));
+            XmlReader reader = XmlReader.Create(new StringReader(message.Body));
+            ReceiveParameters<TEventData> receiveParameters = (ReceiveParameters<TEventData>)serializer.ReadObject(reader);
+            TService proxy = new TService();
+            proxy.Receive(receiveParameters.Id, receiveParameters.Body);
         }
 
         public void OnBatchReceipt(MsmqMessage<ReceiveParameters<System.Collections.Generic.ICollection<TEventData>>> message)
