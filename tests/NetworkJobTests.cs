@@ -63,10 +63,7 @@ namespace WCFCommunications.Tests
         {
             Assert.Equal(8, _manager.RequestService<IDoubler>().Double(4));
             Assert.Equal("hi", _manager.RequestService<IEcho>().Echo("hi"));
-            var tagger = _manager.RequestService<ITagger>("fixed");
-            // Mono's HTTP request channel cannot wait the TimeSpan.MaxValue operation timeout that proxies get.
-            ((IContextChannel)tagger).OperationTimeout = TimeSpan.FromSeconds(30);
-            Assert.Equal("#x", tagger.Tag("x"));
+            Assert.Equal("#x", _manager.RequestService<ITagger>("fixed").Tag("x"));
             Assert.Null(_manager.RequestService<ITagger>("other"));
             Assert.Equal("fixed", _manager.RequestGroupId<ITagger>());
         }

@@ -1201,7 +1201,9 @@ namespace WCFCommunications.Module.Services
 
             if (eventProviderProxy is IContextChannel)
             {
-                (eventProviderProxy as IContextChannel).OperationTimeout = TimeSpan.MaxValue;
+                // As good as unbounded: Mono turns the timeout into int milliseconds, and
+                // TimeSpan.MaxValue overflows there (x86 sockets and HTTP channels refuse it).
+                (eventProviderProxy as IContextChannel).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
 
                 (eventProviderProxy as IContextChannel).Faulted +=
                     (e, o) =>
