@@ -51,6 +51,7 @@ namespace WCFCommunications.Example
     public static class Program
     {
         public const string ChannelUri = "http://localhost:52400/AutoConfig";
+        public const string SecondaryUri = "net.tcp://localhost:52405/Secondary";
 
         public static int Main(string[] args)
         {
@@ -61,9 +62,8 @@ namespace WCFCommunications.Example
                 return 2;
             }
 
-            // Each reply to an announcement holds a pool thread while its duplex channel closes,
-            // and Mono adds pool threads slowly.
-            ThreadPool.SetMinThreads(32, 32);
+            // Each reply to an announcement holds a pool thread while its duplex channel closes.
+            RaiseThreadPool(32);
             INetworkConnectionManager manager = NetworkConnectionManager.Instance;
             var section = new SimpleServiceModelSection
             {
@@ -83,6 +83,8 @@ namespace WCFCommunications.Example
                 AddService(section, manager.GetContractName(typeof(ICalculator)), MessageBinding.NetTcp, "net.tcp://localhost:52402/Calculator");
                 AddService(section, manager.GetContractName(typeof(IGenericReceiver<Tick>)), MessageBinding.Http, "http://localhost:52403/Ticks");
                 AddService(section, manager.GetContractName(typeof(IHeartbeatService)), MessageBinding.NetTcp, "net.tcp://localhost:52404/Heartbeat");
+                // A second way in, for processes that poll the hub as an override.
+                section.SecondaryConfigurationPoints.Add(new ServiceProviderElement { ProviderName = "hub", ProviderAddress = SecondaryUri, ProviderBinding = MessageBinding.NetTcp });
                 manager.ManuallyReigsterConfigSection(section);
                 manager.AddService<ICalculator, Calculator>(new Calculator());
                 manager.AddService<IGenericReceiver<Tick>>(ServiceMessageModel.EventModel);
@@ -121,6 +123,27 @@ namespace WCFCommunications.Example
             manager.Stop();
             Console.WriteLine("{0}: stopped", role);
             return 0;
+        }
+
+        /// <summary>
+        /// Mono's pool adds a thread only every half second, and each open WCF channel holds one
+        /// while its HTTP client needs a free one for every request it sends: a request can then wait
+        /// for good. A new minimum takes effect only once the pool has run work, so the pool is made
+        /// to start that many threads here.
+        /// </summary>
+        public static void RaiseThreadPool(int threads)
+        {
+            ThreadPool.SetMinThreads(threads, threads);
+            for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end; Thread.Sleep(1))
+            {
+                ThreadPool.QueueUserWorkItem(_ => { });
+            }
+            var started = new CountdownEvent(threads);
+            for (int i = 0; i < threads; i++)
+            {
+                ThreadPool.QueueUserWorkItem(_ => { started.Signal(); started.Wait(30000); });
+            }
+            started.Wait(30000);
         }
 
         private static void AddService(SimpleServiceModelSection section, string contractName, MessageBinding binding, string address)

@@ -195,13 +195,27 @@ namespace WCFCommunications.Tests
         public readonly ConcurrentQueue<HeartbeatMessage> Heartbeats = new ConcurrentQueue<HeartbeatMessage>();
         public readonly Collector<Tick> Ticks = new Collector<Tick>();
         public readonly ChatListener ChatListener = new ChatListener();
-        public readonly ExampleProcess Peer;
-        public readonly ExampleProcess Hub;
+        public ExampleProcess Peer { get; private set; }
+        public ExampleProcess Hub { get; private set; }
 
         public NetworkFixture()
         {
-            // Mono adds pool threads slowly, and every open WCF session holds one.
-            ThreadPool.SetMinThreads(64, 64);
+            try
+            {
+                Start();
+            }
+            catch
+            {
+                // xunit calls no Dispose for a fixture whose constructor throws.
+                Dispose();
+                throw;
+            }
+        }
+
+        private void Start()
+        {
+            // Every open WCF session holds a pool thread.
+            Program.RaiseThreadPool(64);
             // Mono queues HTTP requests beyond two per server, also behind requests that never end.
             System.Net.ServicePointManager.DefaultConnectionLimit = 64;
             // The peer starts first and misses the hub; the hub then comes up and the peer's
@@ -252,9 +266,9 @@ namespace WCFCommunications.Tests
 
         public void Dispose()
         {
+            Peer?.Dispose();
+            Hub?.Dispose();
             NetworkConnectionManager.Instance.Stop();
-            Peer.Dispose();
-            Hub.Dispose();
         }
     }
 

@@ -46,7 +46,7 @@ namespace WCFCommunications.Tests
             Assert.Equal(52420, WCFConfigurationManager.Default.DefaultUnicastPort);
             Assert.Equal(TimeSpan.FromSeconds(1), WCFConfigurationManager.Default.HeartbeatInterval);
             Assert.Equal(52500, _manager.MLSInternalPort);
-            Assert.Equal("http://localhost:52400/AutoConfig", WCFConfigurationManager.Default.RetrieveManualConnections().Single().Address);
+            Assert.Equal(Program.SecondaryUri, WCFConfigurationManager.Default.RetrieveManualConnections().Single().Address);
         }
 
         [Fact]
@@ -157,10 +157,10 @@ namespace WCFCommunications.Tests
         [Fact]
         public void OverrideIsPolledAndAnswered()
         {
-            Wait.For(() => _network.Log.Has("Successfully polled address: http://localhost:52400/AutoConfig"), "a successful poll");
+            Wait.For(() => _network.Log.Has("Successfully polled address: " + Program.SecondaryUri), "a successful poll");
             System.Threading.Thread.Sleep(3000);
             var afterSuccess = _network.Log.Lines.SkipWhile(l => !l.Contains("Successfully polled")).ToList();
-            Assert.DoesNotContain(afterSuccess, l => l.Contains("Unable to connect to http://localhost:52400/AutoConfig") || l.Contains("General exception"));
+            Assert.DoesNotContain(afterSuccess, l => l.Contains("Unable to connect to " + Program.SecondaryUri) || l.Contains("General exception"));
         }
 
         [Fact]
