@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Description;
@@ -148,11 +149,12 @@ namespace WCFCommunications.Tests
         private readonly Process _process;
         public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
 
-        public ExampleProcess(string role, int seconds)
+        /// <summary>It runs until its input closes, so it also ends when this process does.</summary>
+        public ExampleProcess(string role)
         {
             // Run from the example's own output, where this assembly's contracts do not load.
             string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "example", "bin", "Debug", "net48", "WCFCommunications.Example.exe"));
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + role + " " + seconds)
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + role)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -220,9 +222,9 @@ namespace WCFCommunications.Tests
             System.Net.ServicePointManager.DefaultConnectionLimit = 64;
             // The peer starts first and misses the hub; the hub then comes up and the peer's
             // retry thread finds it. This process starts once the hub serves.
-            Peer = new ExampleProcess("peer", 300);
+            Peer = new ExampleProcess("peer");
             Wait.For(() => Peer.Has("not reached"), "the peer to miss the hub");
-            Hub = new ExampleProcess("hub", 300);
+            Hub = new ExampleProcess("hub");
             Wait.For(() => Peer.Has("peer: 2 + 3 = 5"), "the hub to serve the peer");
 
             var manager = NetworkConnectionManager.Instance;
@@ -269,6 +271,17 @@ namespace WCFCommunications.Tests
             Peer?.Dispose();
             Hub?.Dispose();
             NetworkConnectionManager.Instance.Stop();
+            // The module's retry thread runs while the channel is out of reach; a request it starts
+            // while xunit unloads this domain never returns under Mono, and the unload waits for it.
+            var retry = (Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(NetworkConnectionManager.InternalInstance);
+            if ((retry.ThreadState & System.Threading.ThreadState.Suspended) != 0)
+            {
+                retry.Resume();
+            }
+            if (retry.IsAlive)
+            {
+                retry.Abort();
+            }
         }
     }
 

@@ -194,7 +194,7 @@ namespace WCFCommunications.Tests
             // The hub answers a new peer's announcement by replying to every process it knows;
             // this process's reply host is still open (Mono cannot close it), so only the stop
             // announcement keeps the hub's services from coming back.
-            using (var latePeer = new ExampleProcess("peer", 30))
+            using (var latePeer = new ExampleProcess("peer"))
             {
                 Wait.For(() => latePeer.Has("peer: 2 + 3 = 5"), "a later peer to reach the hub");
                 System.Threading.Thread.Sleep(3000);
