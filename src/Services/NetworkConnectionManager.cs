@@ -512,9 +512,13 @@ namespace WCFCommunications.Module.Services
         public string RequestGroupId<TServiceContract>() where TServiceContract : class
         {
             string address = GetContractName(typeof(TServiceContract));
-            if (_availableServices.ContainsKey(address))
+            // Read under the writers' lock: a contract's list is empty there before its first entry.
+            lock (_availableServices)
             {
-                return SelectConnection(_availableServices[address]).GroupId;
+                if (_availableServices.ContainsKey(address))
+                {
+                    return SelectConnection(_availableServices[address]).GroupId;
+                }
             }
 
             return null;
