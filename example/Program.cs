@@ -129,7 +129,7 @@ namespace WCFCommunications.Example
         /// Mono's pool adds a thread only every half second, and each open WCF channel holds one
         /// while its HTTP client needs a free one for every request it sends: a request can then wait
         /// for good. A new minimum takes effect only once the pool has run work, so the pool is made
-        /// to start that many threads here.
+        /// to run work and start threads here.
         /// </summary>
         public static void RaiseThreadPool(int threads)
         {
@@ -138,8 +138,8 @@ namespace WCFCommunications.Example
             {
                 ThreadPool.QueueUserWorkItem(_ => { });
             }
-            var started = new CountdownEvent(threads);
-            for (int i = 0; i < threads; i++)
+            var started = new CountdownEvent(threads / 2);
+            for (int i = 0; i < threads / 2; i++)
             {
                 ThreadPool.QueueUserWorkItem(_ => { started.Signal(); started.Wait(30000); });
             }
