@@ -16,9 +16,7 @@ namespace WCFCommunications.Module.Services.QueueProxy
     {
         public void OnReceipt(MsmqMessage<string> message)
         {
-            DataContractSerializer serializer = new DataContractSerializer(typeof(ReceiveParameters<TEventData>));
-            XmlReader reader = XmlReader.Create(new StringReader(message.Body));
-            ReceiveParameters<TEventData> receiveParameters = (ReceiveParameters<TEventData>)serializer.ReadObject(reader);
+            ReceiveParameters<TEventData> receiveParameters = MsmqSingleReceiver<TEventData>.ReadParameters(message);
             TService proxy = new TService();
             proxy.Receive(receiveParameters.Id, receiveParameters.Body);
         }
@@ -50,10 +48,15 @@ namespace WCFCommunications.Module.Services.QueueProxy
         /// </summary>
         public void OnReceipt(MsmqMessage<string> message)
         {
+            ReceiveParameters<T> receiveParameters = ReadParameters(message);
+            _singleton.Receive(receiveParameters.Id, receiveParameters.Body);
+        }
+
+        internal static ReceiveParameters<T> ReadParameters(MsmqMessage<string> message)
+        {
             DataContractSerializer serializer = new DataContractSerializer(typeof(ReceiveParameters<T>));
             XmlReader reader = XmlReader.Create(new StringReader(message.Body));
-            ReceiveParameters<T> receiveParameters = (ReceiveParameters<T>)serializer.ReadObject(reader);
-            _singleton.Receive(receiveParameters.Id, receiveParameters.Body);
+            return (ReceiveParameters<T>)serializer.ReadObject(reader);
         }
 
         public void OnBatchReceipt(MsmqMessage<ReceiveParameters<System.Collections.Generic.ICollection<T>>> message)
