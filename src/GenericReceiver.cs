@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Xml;
 using WCFCommunications.Interface.Services;
@@ -57,13 +58,59 @@ namespace WCFCommunications.Module
 
 		public static T Decompress(byte[] message)
 		{
-			NetDataContractSerializer net = new NetDataContractSerializer();
+			// Only the types a T can hold are made from the message.
+			NetDataContractSerializer net = new NetDataContractSerializer { Binder = new ExpectedTypesBinder(typeof(T)) };
 			MemoryStream lowLevelTransport = new MemoryStream(message);
 
 			XmlDictionaryReader xbw = XmlDictionaryReader.CreateBinaryReader(new
 				DeflateStream(lowLevelTransport, CompressionMode.Decompress), new XmlDictionaryReaderQuotas());
 
 			return (T)net.ReadObject(xbw);
+		}
+
+		/// <summary>
+		/// Binds the type names a message carries to types only when they are, or derive from, the
+		/// received type or a type its fields, elements or type arguments are declared with.
+		/// </summary>
+		private sealed class ExpectedTypesBinder : SerializationBinder
+		{
+			private readonly HashSet<Type> _expected = new HashSet<Type>();
+
+			public ExpectedTypesBinder(Type received)
+			{
+				Expect(received);
+			}
+
+			private void Expect(Type type)
+			{
+				if (type == null || !_expected.Add(type))
+				{
+					return;
+				}
+				Expect(type.GetElementType());
+				foreach (Type argument in type.GetGenericArguments())
+				{
+					Expect(argument);
+				}
+				for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
+				{
+					foreach (FieldInfo field in declaring.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					{
+						Expect(field.FieldType);
+					}
+				}
+			}
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				// The serializer names mscorlib "0".
+				Type type = Type.GetType(typeName + ", " + (assemblyName == "0" ? typeof(object).Assembly.FullName : assemblyName), false);
+				if (type == null || !_expected.Any(e => e == type || (e != typeof(object) && e.IsAssignableFrom(type))))
+				{
+					throw new SerializationException("Unexpected type in a compressed message: " + typeName);
+				}
+				return type;
+			}
 		}
 	}
 }

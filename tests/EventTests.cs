@@ -60,6 +60,9 @@ namespace WCFCommunications.Tests
             Assert.Equal(new[] { "one", "three", "two" }, handler.Received.Select(s => s.Text).OrderBy(t => t));
             Assert.Equal(new[] { "Batch2", "Compressed", "CompressedBatch" }, handler.Calls.OrderBy(c => c));
             ((IDisposable)proxy).Dispose();
+
+            // A compressed message is read only as the types its receiver expects.
+            Assert.Throws<SerializationException>(() => GenericReceiver<Sample>.Decompress(GenericReceiver<Reading>.Compress(new Reading { Value = 1 })));
         }
 
         [Fact]
