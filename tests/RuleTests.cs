@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Threading;
 using WCFCommunications.Example;
@@ -13,7 +14,7 @@ namespace WCFCommunications.Tests
 {
     /// <summary>
     /// Rules the jobs rest on: how settings are converted, how descriptions make addresses and
-    /// endpoints and are compared, and when the batch queue hands items on.
+    /// endpoints and are compared, which hosts are kept, and when the batch queue hands items on.
     /// </summary>
     public class RuleTests
     {
@@ -38,6 +39,15 @@ namespace WCFCommunications.Tests
         }
 
         [Fact]
+        public void RemoteAddressReplacesTheHostOfAUriWithoutAPath()
+        {
+            var configuration = new WCFConfigurationManager { RemoteAddress = "127.0.0.1" };
+            string url = "http://localhost:52400";
+            configuration.ChangeIPAddress(configuration.RemoteAddress, ref url);
+            Assert.Equal("http://127.0.0.1:52400", url);
+        }
+
+        [Fact]
         public void DescriptionMakesMissingAddressesAndTakesTheExternalBindingForAnUnknownInternalOne()
         {
             var description = new SimpleServiceDescription(ContractDescription.GetContract(typeof(ICalculator)), MessageBinding.NetTcp,
@@ -47,6 +57,17 @@ namespace WCFCommunications.Tests
             Assert.Equal("net.tcp://localhost:52002/ICalculator/inst", description.InternalAddress);
             Assert.Equal(MessageBinding.NetTcp, description.InternalBinding);
             Assert.Equal(typeof(ICalculator), description.ToInternalEndpoint().Contract.ContractType);
+        }
+
+        [Fact]
+        public void ATcpHandlerAddressTakesTheUnicastPort()
+        {
+            var description = new SimpleServiceDescription(ContractDescription.GetContract(typeof(ICalculator)), MessageBinding.NetTcp,
+                "net.tcp://localhost:52006/Handler", MessageBinding.Unknown, "", 0, "g", 0, null, "inst", "localhost", 52006, "localhost", 52006, false, false, null);
+
+            var address = NetworkManagerUtilities.GenerateExternalAddress<Reading>(WCFConfigurationManager.Default, description);
+
+            Assert.Equal(WCFConfigurationManager.Default.DefaultUnicastPort, address.Port);
         }
 
         [Fact]
@@ -87,6 +108,22 @@ namespace WCFCommunications.Tests
 
             Assert.True(list.Remove(gone));
             Assert.NotEqual(connected, new ServiceStatusEventArgs("h", typeof(ICalculator), ConnectionStatus.Connected, ServiceMessageModel.Simplex, null, "p", "m", "i"));
+        }
+
+        [Fact]
+        public void ASecondHostForAContractClosesTheFirst()
+        {
+            var resources = new NetworkResourceManager();
+            var first = NetworkManagerUtilities.CreateServiceHost(typeof(Echo), EchoAt("net.tcp://localhost:52434/Echo"), resources, null, false);
+            NetworkManagerUtilities.CreateServiceHost(typeof(Echo), EchoAt("net.tcp://localhost:52435/Echo"), resources, null, false);
+
+            Assert.NotEqual(CommunicationState.Opened, first.State);
+        }
+
+        private static SimpleServiceDescription EchoAt(string address)
+        {
+            return new SimpleServiceDescription(ContractDescription.GetContract(typeof(IEcho)), MessageBinding.NetTcp,
+                address, MessageBinding.Unknown, address, 0, null, 0, null, "echo", "localhost", 0, "localhost", 0, false, false, null);
         }
 
         [Fact]

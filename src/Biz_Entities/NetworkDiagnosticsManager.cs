@@ -123,14 +123,12 @@ namespace WCFCommunications.Module.Biz_Entities
         }
 
         /// <summary>
-        /// Every overload ends here. The result of ToTraceSource is discarded, so an unknown source
-        /// still throws ArgumentException, but the level is always checked against the general
-        /// networking switch.
+        /// Every overload ends here. An unknown source throws ArgumentException; the level is
+        /// checked against the switch of the message's own source.
         /// </summary>
         public void Log(NetworkDiagnosticsSource source, TraceEventType level, string information, params object[] args)
         {
-            ToTraceSource(source);
-            if (ShouldTrace(_networkTraceSource, level))
+            if (ShouldTrace(ToTraceSource(source), level))
             {
                 // The prefix is joined before formatting, so braces inside information are format
                 // items. A format with more placeholders than args throws FormatException.

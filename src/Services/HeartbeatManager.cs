@@ -91,7 +91,8 @@ namespace WCFCommunications.Module.Services
                     // the sender keeps running while _heartIsBeating stays false.
                     if (_senderInterval > TimeSpan.Zero)
                         CreateSendThread();
-                    if (_serviceEnabled)
+                    // A listener that ran before a Stop is created again.
+                    if (_serviceEnabled || _heartbeatListener != null)
                         CreateListenThread();
 
                     // This is set only after both threads started. A repeat call to Start after an
@@ -114,7 +115,7 @@ namespace WCFCommunications.Module.Services
             {
                 // Clearing the enabled flags ends both loops at their next check. The 10 ms joins
                 // do not wait for a full sleep, so the threads may still run briefly after Stop
-                // returns.
+                // returns; a thread that a later Start has replaced ends at its next check too.
                 _heartIsBeating = false;
                 _serviceEnabled = false;
                 _clientEnabled = false;
@@ -194,7 +195,7 @@ namespace WCFCommunications.Module.Services
         /// </summary>
         private void HeartbeatSenderDoWork()
         {
-            while (_clientEnabled)
+            while (_clientEnabled && _heartbeatSender == Thread.CurrentThread)
             {
                 //Scan for our provided services, for diagnostics if anyother service wants to know, they will
                 var providedServices = ScanProvidedServices();
@@ -260,7 +261,7 @@ namespace WCFCommunications.Module.Services
         /// </summary>
         private void HeartbeatListenerDoWork()
         {
-            while (_serviceEnabled)
+            while (_serviceEnabled && _heartbeatListener == Thread.CurrentThread)
             {
                 try
                 {
@@ -332,7 +333,10 @@ namespace WCFCommunications.Module.Services
                 {
                     // The boolean check could be done in RequestService<T>, but just checking already
                     // constructed dictionary is a goo bit faster
-                    if (_desiredServices.ContainsKey(heartbeatInfo.InstanceId) && _desiredServices[heartbeatInfo.InstanceId])
+                    bool desired;
+                    lock (_desiredServices)
+                        desired = _desiredServices.ContainsKey(heartbeatInfo.InstanceId) && _desiredServices[heartbeatInfo.InstanceId];
+                    if (desired)
                     {
                         var heartbeatProxy = _connectionManager.RequestService<IHeartbeatService>(heartbeatInfo.GroupId);
                         if (heartbeatProxy != null)
@@ -345,7 +349,9 @@ namespace WCFCommunications.Module.Services
                                 heartbeatProxy.Heartbeat(heartbeatMessage);
                                 // Each beat gets a proxy of its own; an open one would hold a session on the peer.
                                 ((ICommunicationObject)heartbeatProxy).Close();
-                                _logOnError[heartbeatInfo.GroupId] = true;
+                                // The log flags are shared with the connectivity callback, under its lock.
+                                lock (_availableHeartbeatServices)
+                                    _logOnError[heartbeatInfo.GroupId] = true;
                                 // A successful send clears the backoff, so the next failure starts
                                 // again at 10 seconds.
                                 _lastError.Remove(heartbeatInfo.GroupId);
@@ -355,7 +361,8 @@ namespace WCFCommunications.Module.Services
                         {
                             // With no proxy available, a later failure for this group will not be
                             // logged.
-                            _logOnError[heartbeatInfo.GroupId] = false;
+                            lock (_availableHeartbeatServices)
+                                _logOnError[heartbeatInfo.GroupId] = false;
                         }
                     }
                 }
@@ -371,12 +378,16 @@ namespace WCFCommunications.Module.Services
             bool log;
             // A group with no entry is not logged, so only the first failure after a success or an
             // Available callback produces a warning.
-            if (!_logOnError.TryGetValue(heartbeatInfo.GroupId, out log))
-                log = false;
-            if (log)
-                NetworkDiagnosticsManager.Instance.Log(default(NetworkDiagnosticsSource), TraceEventType.Warning, "Failed to heartbeat (may be due to disconnected process): {0}", ex);
+            // The log flags are shared with the connectivity callback, under its lock.
+            lock (_availableHeartbeatServices)
+            {
+                if (!_logOnError.TryGetValue(heartbeatInfo.GroupId, out log))
+                    log = false;
+                if (log)
+                    NetworkDiagnosticsManager.Instance.Log(default(NetworkDiagnosticsSource), TraceEventType.Warning, "Failed to heartbeat (may be due to disconnected process): {0}", ex);
 
-            _logOnError[heartbeatInfo.GroupId] = false;
+                _logOnError[heartbeatInfo.GroupId] = false;
+            }
             ErrorBackoff errorBackoff;
             if (_lastError.ContainsKey(heartbeatInfo.GroupId))
             {

@@ -111,12 +111,13 @@ namespace WCFCommunications.Module.Services
             // ServiceHost cannot change its description once it is opened.
             OpenHost(host, serviceDescription, secondaryDescriptions, isExternal);
 
-            // A faulted host cannot be reopened, so the handler builds and opens a fresh host with
-            // the same arguments. The new host registers its own Faulted handler, which keeps the
-            // restart going for later faults too.
+            // A faulted host cannot be reopened, so the handler aborts it, which frees its address,
+            // and builds and opens a fresh host with the same arguments. The new host registers its
+            // own Faulted handler, which keeps the restart going for later faults too.
             host.Faulted += (e, o) => {
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.WCF, TraceEventType.Warning,
                     "Service {0} @ {1} faulted!", host.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
+                host.Abort();
                 // The replacement host is registered with the resource manager inside the
                 // recursive call, which replaces the faulted host's entry under the same key.
                 ServiceHost host2 = CreateServiceHost(serviceType, serviceDescription, resourceManager, secondaryDescriptions, isExternal);
@@ -171,10 +172,11 @@ namespace WCFCommunications.Module.Services
             OpenHost(host, serviceDescription, secondaryDescriptions, isExternal);
 
             // The restart reuses the same singleton object, so any state held in the instance
-            // carries over to the replacement host.
+            // carries over to the replacement host. The faulted host is aborted first.
             host.Faulted += (e, o) => {
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.WCF, TraceEventType.Warning,
                     "Service {0} @ {1} faulted!", host.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
+                host.Abort();
                 ServiceHost host2 = CreateServiceHost(serviceType, serviceDescription, singleton, resourceManager, secondaryDescriptions, isExternal);
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.WCF, TraceEventType.Warning,
                     "Service {0} @ {1} restarted!", host2.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
@@ -236,6 +238,7 @@ namespace WCFCommunications.Module.Services
             host.Faulted += (e, o) => {
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.WCF, TraceEventType.Warning,
                     "Service {0} @ {1} faulted!", host.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
+                host.Abort();
                 Trace.WriteLine("NetworkConnnectionManager callback in CreateServiceHost<" + typeof(TEventData).Name + "> invoked ");
                 // Errors from the fault event are traced and swallowed so that a failing
                 // subscriber cannot stop the host from being restarted.
@@ -499,7 +502,8 @@ namespace WCFCommunications.Module.Services
             if (serviceDescription.Binding == MessageBinding.NetTcp)
             {
                 return ElnetoUtils.ConstructUri(
-                    String.Format("{0}://{1}{2}", externalUri.Scheme, configurationManager.DefaultHostname,
+                    String.Format("{0}://{1}:{2}{3}", externalUri.Scheme, configurationManager.DefaultHostname,
+                        configurationManager.DefaultUnicastPort,
                         externalUri.PathAndQuery + "/" + configurationManager.InstanceId));
             }
             else

@@ -20,7 +20,7 @@ namespace WCFCommunications.Module.Services
 
         /// <summary>
         /// Provided services are kept one per contract type, so registering a second host for the
-        /// same type replaces the first entry without closing it.
+        /// same type closes the first and replaces its entry.
         /// </summary>
         private IDictionary<Type, ICommunicationObject> _providedServiceConnections;
         private IDictionary<SimpleServiceDescription, ICommunicationObject> _eventHandlerConnections;
@@ -78,6 +78,7 @@ namespace WCFCommunications.Module.Services
         {
             if (_providedServiceConnections.ContainsKey(serviceType))
             {
+                SafeClose(_providedServiceConnections[serviceType]);
                 _providedServiceConnections[serviceType] = connection;
                 return;
             }

@@ -588,9 +588,15 @@ namespace WCFCommunications.Module.Services
                 {
                     index = url.IndexOf("://");
                     int index2 = url.IndexOf("/", index + 3);
+                    // A URI with no path ends its host part at its end.
+                    if (index2 < 0)
+                    {
+                        index2 = url.Length;
+                    }
                     var substr = url.Substring(index + 3, index2 - index - 3);
                     var splitstr = substr.Split(new char[] {':'});
-                    url = url.Replace(splitstr[0], RemoteAddress);
+                    // Only the host part is replaced; the same text may stand in the path.
+                    url = url.Substring(0, index + 3) + RemoteAddress + url.Substring(index + 3 + splitstr[0].Length);
                 }
             }
         }

@@ -310,10 +310,13 @@ namespace WCFCommunications.Module.Services.EventProxy
                 currentStatus = DoProcessMessages(threadState);
             }
             // Only the disconnect path removes the subscription itself. The other exits were
-            // already removed or are shutting down as a whole.
+            // already removed or are shutting down as a whole. A subscription that was already
+            // removed is not looked up again, since an equal one may have been made since.
             if (currentStatus == SendStatus.Disconnected)
             {
-                Unsubscribe(threadState.ServiceDescription);
+                lock (_subscriptionList)
+                    if (threadState.Running)
+                        Unsubscribe(threadState.ServiceDescription);
             }
 
             // Always runs last, so the derived class can release anything this client still holds

@@ -18,10 +18,12 @@ namespace WCFCommunications.Module.Services.QueueProxy
         {
             if (!MessageQueue.Exists(internalName))
             {
-                MessageQueue queue = MessageQueue.Create(internalName);
-                Uri uri;
-                uri = ElnetoUtils.ConstructUri(externalName);
-                queue.MulticastAddress = uri.AbsolutePath;
+                using (MessageQueue queue = MessageQueue.Create(internalName))
+                {
+                    Uri uri;
+                    uri = ElnetoUtils.ConstructUri(externalName);
+                    queue.MulticastAddress = uri.AbsolutePath;
+                }
             }
         }
 
