@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using WCFCommunications.Example;
 using WCFCommunications.Interface.Biz_Entities;
 using WCFCommunications.Interface.Constants;
@@ -25,6 +26,13 @@ namespace WCFCommunications.Tests
         {
             return testCases.OrderBy(t => t.TestMethod.Method.Name == "StopAnnouncesTheStopToTheHub");
         }
+    }
+
+    [ServiceContract]
+    public interface ITally
+    {
+        [OperationContract]
+        int Count();
     }
 
     [Collection("Network")]
@@ -78,6 +86,26 @@ namespace WCFCommunications.Tests
             Assert.Null(_manager.RequestService<ICalculator>("elsewhere"));
             Assert.Null(_manager.RequestService<IDummyCallback>());
             Assert.Null(_manager.RequestGroupId<IDummyCallback>());
+        }
+
+        [Fact]
+        public void ALeavingProviderIsTheOneRemoved()
+        {
+            var earlier = Tally("http://localhost:52438/Tally", "earlier");
+            var later = Tally("http://localhost:52439/Tally", "later");
+            NetworkConnectionManager.InternalInstance.AddExternalService(earlier);
+            NetworkConnectionManager.InternalInstance.AddExternalService(later);
+
+            NetworkConnectionManager.InternalInstance.RemoveExternalService(Tally(earlier.Address, "earlier"));
+            Assert.Equal("later", _manager.RequestGroupId<ITally>());
+            NetworkConnectionManager.InternalInstance.RemoveExternalService(later);
+            Assert.Null(_manager.RequestGroupId<ITally>());
+        }
+
+        private static SimpleServiceDescription Tally(string address, string group)
+        {
+            return new SimpleServiceDescription(ContractDescription.GetContract(typeof(ITally)), MessageBinding.Http, address, MessageBinding.Unknown,
+                address, 0, group, 0, null, group, "localhost", 0, "localhost", 0, false, false, null);
         }
 
         [Fact]

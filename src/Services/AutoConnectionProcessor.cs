@@ -45,9 +45,12 @@ namespace WCFCommunications.Module.Services
 			TraceOnExternalServerStart(externalReplyAddress, services);
 			if (externalReplyAddress.Address != networkConnectionManager.PrimaryReplyAddress.Address)
 			{
-				if (!replyAddressDict.ContainsKey(externalReplyAddress.Address))
+				lock (addressDictLock)
 				{
-					BeginRespondToExternalServer(externalReplyAddress);
+					if (!replyAddressDict.ContainsKey(externalReplyAddress.Address))
+					{
+						BeginRespondToExternalServer(externalReplyAddress);
+					}
 				}
 
 				BeginAddServices(services);
@@ -61,7 +64,10 @@ namespace WCFCommunications.Module.Services
 					}
 				}
 				
-				replyAddressDict[externalReplyAddress.Address] = externalReplyAddress;
+				lock (addressDictLock)
+				{
+					replyAddressDict[externalReplyAddress.Address] = externalReplyAddress;
+				}
 			}
 		}
 
@@ -81,9 +87,12 @@ namespace WCFCommunications.Module.Services
 		public void OnExternalServerStop(SimpleServiceDescription externalReplyAddress, ICollection<SimpleServiceDescription> services)
 		{
 			TraceOnExternalServiceStop(externalReplyAddress, services);
-			if (replyAddressDict.ContainsKey(externalReplyAddress.Address))
+			lock (addressDictLock)
 			{
-				replyAddressDict.Remove(externalReplyAddress.Address);
+				if (replyAddressDict.ContainsKey(externalReplyAddress.Address))
+				{
+					replyAddressDict.Remove(externalReplyAddress.Address);
+				}
 			}
 		}
 
@@ -145,6 +154,7 @@ namespace WCFCommunications.Module.Services
 		{
 			bool successfulConnection = false;
 			ServiceEndpoint extEndpoint = null;
+			DuplexChannelFactory<IAutoConnectableReceiver> externalFactory = null;
 			try
 			{
 				extEndpoint = replyAddressDescription.ToExternalEndpoint();
@@ -161,7 +171,7 @@ namespace WCFCommunications.Module.Services
 
 				TraceRespondToExternalServer(extEndpoint);
 
-				DuplexChannelFactory<IAutoConnectableReceiver> externalFactory =
+				externalFactory =
 					new DuplexChannelFactory<IAutoConnectableReceiver>(
 					new DummyCallback(),
 						extEndpoint.Binding);
@@ -169,9 +179,15 @@ namespace WCFCommunications.Module.Services
 				replyProxy.OnExternalServiceReply(providedServices);
 				successfulConnection = true;
 				((IChannel)replyProxy).Close();
+				externalFactory.Close();
 			}
 			catch (Exception)
 			{
+				// Aborting the factory also aborts the reply channel it made.
+				if (externalFactory != null)
+				{
+					externalFactory.Abort();
+				}
 				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
 					"Client {0} was disconnected or disposed, and will be removed from reply address list.",
 					replyAddressDescription.Address);
@@ -181,7 +197,7 @@ namespace WCFCommunications.Module.Services
 				//if we were unable to respond they probably shut down or something so remove them from the reply address list
 				if (!successfulConnection)
 				{
-					lock (networkConnectionManagerMutex)
+					lock (addressDictLock)
 					{
 						foreach (var item in
 							replyAddressDict.Where(o => object.ReferenceEquals(o.Value, replyAddressDescription)))
@@ -221,7 +237,7 @@ namespace WCFCommunications.Module.Services
 			{
 				NetworkDiagnosticsManager.Instance.LogError(NetworkDiagnosticsSource.AutoServer,
 					"Unable to change services to client: {0}",
-					e);
+					e.Error);
 			}
 		}
 
@@ -280,28 +296,32 @@ namespace WCFCommunications.Module.Services
 		private void TraceOnExternalServerStart(SimpleServiceDescription externalReplyAddress, ICollection<SimpleServiceDescription> services)
 		{
 
-			if (!_logOnStart.ContainsKey(externalReplyAddress) || _logOnStart[externalReplyAddress])
+			// The trace flags are shared by every call and worker, so each is read and set under its lock.
+			lock (_logOnStart)
 			{
-				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
-					"{1} {0}: OnExternalServiceStart() ",
-					DateTime.Now,
-					Process.GetCurrentProcess().ProcessName);
-				StringBuilder sb = new StringBuilder();
-				sb.AppendFormat("{0} Provides: ", externalReplyAddress.Address);
-				foreach (var service in services)
+				if (!_logOnStart.ContainsKey(externalReplyAddress) || _logOnStart[externalReplyAddress])
 				{
-					sb.AppendFormat("{0}, ", service.ContractTypeName);
+					NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
+						"{1} {0}: OnExternalServiceStart() ",
+						DateTime.Now,
+						Process.GetCurrentProcess().ProcessName);
+					StringBuilder sb = new StringBuilder();
+					sb.AppendFormat("{0} Provides: ", externalReplyAddress.Address);
+					foreach (var service in services)
+					{
+						sb.AppendFormat("{0}, ", service.ContractTypeName);
+					}
+					sb.AppendLine();
+					NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
+						sb.ToString());
+					NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
+						"My address: {0}",
+						networkConnectionManager.PrimaryReplyAddress.Address);
+					NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
+						"Target addresss: {0}",
+						externalReplyAddress.Address);
+					_logOnStart[externalReplyAddress] = false;
 				}
-				sb.AppendLine();
-				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
-					sb.ToString());
-				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
-					"My address: {0}",
-					networkConnectionManager.PrimaryReplyAddress.Address);
-				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
-					"Target addresss: {0}",
-					externalReplyAddress.Address);
-				_logOnStart[externalReplyAddress] = false;
 			}
 		}
 
@@ -314,60 +334,66 @@ namespace WCFCommunications.Module.Services
 				//out tracing doesn't go wild when we connect to another client app's server
 				refcounter = refcounter ^ item.GetHashCode();
 			}
-			if (!_logOnReply.ContainsKey(refcounter) || _logOnReply[refcounter])
+			lock (_logOnReply)
 			{
-				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
-					"{1} {0}: OnExternalServiceReply() ",
-					DateTime.Now,
-					Process.GetCurrentProcess().ProcessName);
-				StringBuilder sb = new StringBuilder();
-				sb.AppendFormat("Provides: ");
-				if (services != null)
+				if (!_logOnReply.ContainsKey(refcounter) || _logOnReply[refcounter])
 				{
-					foreach (var service in services)
+					NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
+						"{1} {0}: OnExternalServiceReply() ",
+						DateTime.Now,
+						Process.GetCurrentProcess().ProcessName);
+					StringBuilder sb = new StringBuilder();
+					sb.AppendFormat("Provides: ");
+					if (services != null)
 					{
-						sb.AppendFormat("{0}, ", service.ContractTypeName);
+						foreach (var service in services)
+						{
+							sb.AppendFormat("{0}, ", service.ContractTypeName);
+						}
 					}
-				}
-				sb.AppendLine();
-				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
-					sb.ToString());
+					sb.AppendLine();
+					NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
+						sb.ToString());
 
-				//log it only once per client connection
-				_logOnReply[refcounter] = false;
+					//log it only once per client connection
+					_logOnReply[refcounter] = false;
+				}
 			}
 		}
 
 		private void TraceRespondToExternalServer(ServiceEndpoint extEndpoint)
 		{
 			string uri = extEndpoint.Address.Uri.ToString();
-			if (!_logOnRespond.ContainsKey(uri)
-				|| _logOnRespond[uri])
+			lock (_logOnRespond)
 			{
-				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
-					"{0} {1}: RespondToExternalServer() - Responding to Address = {2}",
-					DateTime.Now,
-					Process.GetCurrentProcess().ProcessName,
-					extEndpoint.Address);
-
-				StringBuilder sb = new StringBuilder();
-				sb.AppendFormat("{0} Services Provided: ", Process.GetCurrentProcess().ProcessName);
-				lock (networkConnectionManagerMutex)
+				if (!_logOnRespond.ContainsKey(uri)
+					|| _logOnRespond[uri])
 				{
-					lock (networkConnectionManager.ProvidedServices)
+					NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
+						"{0} {1}: RespondToExternalServer() - Responding to Address = {2}",
+						DateTime.Now,
+						Process.GetCurrentProcess().ProcessName,
+						extEndpoint.Address);
+
+					StringBuilder sb = new StringBuilder();
+					sb.AppendFormat("{0} Services Provided: ", Process.GetCurrentProcess().ProcessName);
+					lock (networkConnectionManagerMutex)
 					{
-						foreach (var service in networkConnectionManager.ProvidedServices)
+						lock (networkConnectionManager.ProvidedServices)
 						{
-							sb.AppendFormat("{0}, ", service.ContractTypeFullyQualifiedName);
+							foreach (var service in networkConnectionManager.ProvidedServices)
+							{
+								sb.AppendFormat("{0}, ", service.ContractTypeFullyQualifiedName);
+							}
 						}
 					}
+					sb.AppendLine();
+					NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
+						sb.ToString());
+
+
+					_logOnRespond[uri] = false;
 				}
-				sb.AppendLine();
-				NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.AutoServer,
-					sb.ToString());
-
-
-				_logOnRespond[uri] = false;
 			}
 		}
 

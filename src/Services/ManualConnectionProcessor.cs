@@ -14,10 +14,9 @@ namespace WCFCommunications.Module.Services
     internal class ManualConnectionProcessor : IDisposable
     {
         /// <summary>
-        /// This field is static, so every instance shares one poll interval and the most recently
-        /// built processor sets it for all pollers.
+        /// Each processor hands its own poll interval to its pollers.
         /// </summary>
-        private static TimeSpan _pollInterval;
+        private TimeSpan _pollInterval;
 
         private IDictionary<string, ServiceProvider> _providers;
 
@@ -35,9 +34,11 @@ namespace WCFCommunications.Module.Services
             foreach (var provider in providers)
             {
                 Trace.WriteLine("ServiceProvider adding service " + provider.Address);
-                var sp = new ServiceProvider(provider);
-                // The address is the key, so two providers with the same address make
-                // Dictionary.Add throw. Pollers that were already started keep running.
+                // The address is the key, so a provider listed again at the same address is
+                // polled once.
+                if (_providers.ContainsKey(provider.Address))
+                    continue;
+                var sp = new ServiceProvider(provider, _pollInterval);
                 _providers.Add(provider.Address, sp);
             }
         }
@@ -62,11 +63,12 @@ namespace WCFCommunications.Module.Services
 
             private bool _terminatePoller;
 
+            private readonly TimeSpan _pollInterval;
 
-
-            public ServiceProvider(SimpleServiceDescription providerDescription)
+            public ServiceProvider(SimpleServiceDescription providerDescription, TimeSpan pollInterval)
             {
                 _ssd = providerDescription;
+                _pollInterval = pollInterval;
                 StartPolling();
             }
 
@@ -106,12 +108,13 @@ namespace WCFCommunications.Module.Services
                     {
                         // some bindings invalidate our channel when they cause the endpoint not found exception...
                         var comm = ((ICommunicationObject)connProc).State;
-                        // A faulted or closed channel is replaced before the call. Created and
-                        // Opening channels are kept, since they can still open.
+                        // A faulted or closed channel is aborted and replaced before the call.
+                        // Created and Opening channels are kept, since they can still open.
                         if (comm != CommunicationState.Opened 
                             && comm != CommunicationState.Opening 
                             && comm != CommunicationState.Created)
                         {
+                            ((ICommunicationObject)connProc).Abort();
                             connProc = nwCache.CreateConnectionService(_ssd);
                         }
                         // Each pass announces this process's reply address and provided services
@@ -151,10 +154,13 @@ namespace WCFCommunications.Module.Services
 
                     lock (_pollMutex)
                     {
-                        // Waiting on the monitor lets TerminatePolling cut the interval short.
-                        Monitor.Wait(_pollMutex, _pollInterval);
+                        // Waiting on the monitor lets TerminatePolling cut the interval short; a
+                        // terminate that came during the call is seen here, under the lock.
+                        if (!_terminatePoller)
+                            Monitor.Wait(_pollMutex, _pollInterval);
                     }
                 }
+                ((ICommunicationObject)connProc).Abort();
             }
 
         }

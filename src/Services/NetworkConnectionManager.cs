@@ -805,8 +805,13 @@ namespace WCFCommunications.Module.Services
                 string serviceTypeKey = endpoint.Contract.Name;
                 // A description that is already listed for this contract is ignored. This makes
                 // repeated announcements of the same peer harmless.
-                if (!_availableServices.ContainsKey(serviceTypeKey) ||
-                    !_availableServices[serviceTypeKey].Contains(service))
+                bool listed;
+                lock (_availableServices)
+                {
+                    listed = _availableServices.ContainsKey(serviceTypeKey) &&
+                        _availableServices[serviceTypeKey].Contains(service);
+                }
+                if (!listed)
                 {
                     NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.ClientMode, "Client received contract: {0}; model: {1}", endpoint.Contract.Name, service.Model);
 
@@ -820,8 +825,8 @@ namespace WCFCommunications.Module.Services
                     {
                         _heartbeatManager.RegisterDesiredService(service.InstanceId);
                     }
-                    // The key may also be inserted here by another thread since the unlocked check
-                    // above. It is therefore checked again under the lock.
+                    // The key, and the service, may also be inserted here by another thread since the
+                    // check above. They are therefore checked again under the lock.
                     lock (_availableServices)
                     {
                         if (!_availableServices.ContainsKey(serviceTypeKey))
@@ -829,7 +834,10 @@ namespace WCFCommunications.Module.Services
                             _availableServices.Add(serviceTypeKey, new LinkedList<SimpleServiceDescription>());
                         }
 
-                        _availableServices[serviceTypeKey].AddLast(service);
+                        if (!_availableServices[serviceTypeKey].Contains(service))
+                        {
+                            _availableServices[serviceTypeKey].AddLast(service);
+                        }
                     }
 
                     FireServiceChangeHandler(service.GroupId, contractType, ConnectionStatus.Connected, service.Model,
@@ -912,8 +920,10 @@ namespace WCFCommunications.Module.Services
                     NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.Information, "Subscribing for type {0}", typeof(TEventData).Name);
                     try
                     {
-                        // The subscription proxy is never closed or disposed here.
-                        ChannelFactory<ISubscriptionManager<IGenericReceiver<TEventData>>>.CreateChannel(endpoint.Binding, endpoint.Address).Subscribe(eventServiceConnection);
+                        // The subscription proxy is closed once the subscription is made.
+                        var subscription = ChannelFactory<ISubscriptionManager<IGenericReceiver<TEventData>>>.CreateChannel(endpoint.Binding, endpoint.Address);
+                        subscription.Subscribe(eventServiceConnection);
+                        ((ICommunicationObject)subscription).Close();
 
                         // Register the service with the heartbeat manager.
                         _heartbeatManager.RegisterDesiredService(eventService.InstanceId);
@@ -1082,11 +1092,9 @@ namespace WCFCommunications.Module.Services
                         NetworkDiagnosticsManager.Instance.Log("Removing service: {0}", endpoint.Contract.Name);
                         if (_availableServices.ContainsKey(serviceTypeKey))
                         {
-                            // The most recently added entry is removed, not necessarily the
-                            // description passed in. With entries A then B and a removal request
-                            // for A, B is dropped.
-                            SimpleServiceDescription targetedService = SelectConnection(_availableServices[serviceTypeKey]);
-                            _availableServices[serviceTypeKey].Remove(targetedService);
+                            // The listed entry equal to the description passed in (same contract
+                            // and address) is removed.
+                            _availableServices[serviceTypeKey].Remove(service);
 
                             // An empty list is removed, so ContainsKey means at least one provider
                             // is listed.
@@ -1120,13 +1128,16 @@ namespace WCFCommunications.Module.Services
         private bool GroupMatchesAny(Type serviceType, string groupId)
         {
             string key = GetContractName(serviceType);
-            if (_availableServices.ContainsKey(key))
+            lock (_availableServices)
             {
-                foreach (SimpleServiceDescription service in _availableServices[key])
+                if (_availableServices.ContainsKey(key))
                 {
-                    if (service.GroupId == groupId)
+                    foreach (SimpleServiceDescription service in _availableServices[key])
                     {
-                        return true;
+                        if (service.GroupId == groupId)
+                        {
+                            return true;
+                        }
                     }
                 }
             }
@@ -1137,12 +1148,17 @@ namespace WCFCommunications.Module.Services
         private TChannel RequestServiceImpl<TChannel>(string groupId, TimeSpan timeout) where TChannel : class
         {
             string key = GetContractName(typeof(TChannel));
-            if (!_availableServices.ContainsKey(key))
+            SimpleServiceDescription serviceToConnect;
+            // Read under the writers' lock, as announcements add and remove providers.
+            lock (_availableServices)
             {
-                return null;
-            }
+                if (!_availableServices.ContainsKey(key))
+                {
+                    return null;
+                }
 
-            SimpleServiceDescription serviceToConnect = SelectConnection(groupId, _availableServices[key]);
+                serviceToConnect = SelectConnection(groupId, _availableServices[key]);
+            }
             if (serviceToConnect == null)
             {
                 return null;
@@ -1286,8 +1302,10 @@ namespace WCFCommunications.Module.Services
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.Information, "Unsubscribing for type {0}", typeof(TEventData));
                 try
                 {
-                    ChannelFactory<ISubscriptionManager<IGenericReceiver<TEventData>>>.CreateChannel(
-                        endpoint.Binding, endpoint.Address).Unsubscribe(eventServiceConnection);
+                    var subscription = ChannelFactory<ISubscriptionManager<IGenericReceiver<TEventData>>>.CreateChannel(
+                        endpoint.Binding, endpoint.Address);
+                    subscription.Unsubscribe(eventServiceConnection);
+                    ((ICommunicationObject)subscription).Close();
 
                     // Unregister using the *service* description since the heartbeat manager uses both; a
                     // desired service (under a group) and a registered service (producing actual heartbeat messages).
@@ -1414,14 +1432,13 @@ namespace WCFCommunications.Module.Services
                 }
                 // Only a thread that DetectAutoConfig already suspended is resumed here; its state
                 // is then the flag pair Suspended|Background, because the thread is made a
-                // background thread before it starts. Any other state falls through to Start,
-                // which throws if the thread was already started and is in some other state, for
-                // example Running or WaitSleepJoin.
+                // background thread before it starts. Only a thread not yet started is started; one
+                // that is still in its retry loop, for example Running or WaitSleepJoin, goes on.
                 if (_autoDetectThread.IsAlive && _autoDetectThread.ThreadState == (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.Background))
                 {
                     _autoDetectThread.Resume();
                 }
-                else
+                else if ((_autoDetectThread.ThreadState & System.Threading.ThreadState.Unstarted) != 0)
                 {
                     _autoDetectThread.Start();
                 }
@@ -1503,9 +1520,10 @@ namespace WCFCommunications.Module.Services
             // thread and dies with the process.
             while (true)
             {
+                ChannelFactory<IAutoConnectable> multicastConnector = null;
                 try
                 {
-                    ChannelFactory<IAutoConnectable> multicastConnector =
+                    multicastConnector =
                             new ChannelFactory<IAutoConnectable>(
                             WCFConfigurationManager.Default.LoadAutoConfigMultiEndpoint().ToExternalEndpoint());
                     IAutoConnectable autoConfigConnector = multicastConnector.CreateChannel();
@@ -1528,6 +1546,11 @@ namespace WCFCommunications.Module.Services
                 {
                     NetworkDiagnosticsManager.Instance.LogError(NetworkDiagnosticsSource.ClientMode, "On configuration endpoint creation: {0}", ex);
                     connectionMgrState = CommunicationState.Closed;
+                    // The failed attempt's factory, and the channel it made, are released.
+                    if (multicastConnector != null)
+                    {
+                        multicastConnector.Abort();
+                    }
                 }
                 finally
                 {
