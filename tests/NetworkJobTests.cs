@@ -240,3 +240,55 @@ namespace WCFCommunications.Tests
         }
     }
 }
+
+namespace WCFCommunications.Tests
+{
+    /// <summary>
+    /// Start of a connection manager whose channel nothing serves, in an application domain of its
+    /// own, with settings of its own.
+    /// </summary>
+    public class UnreachableChannelTests
+    {
+        private const string Settings = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<configuration>
+  <configSections>
+    <section name=""simpleServiceModelSection"" type=""WCFCommunications.Interface.Biz_Entities.SimpleServiceModelSection, WCFCommunications.Interface"" />
+  </configSections>
+  <appSettings>
+    <add key=""MessageLogServerInternal"" value=""52540,52441,52450"" />
+  </appSettings>
+  <simpleServiceModelSection hostname=""localhost"" autoConfigurationChannelUri=""http://localhost:52440/AutoConfig"" autoConfigurationChannelBinding=""Http"" />
+</configuration>";
+
+        public class Manager : MarshalByRefObject
+        {
+            /// <summary>Returns the log when the second start fails otherwise than the first.</summary>
+            public string StartAgainWhileRetrying()
+            {
+                int misses = 0;
+                var log = new LogCollector();
+                var manager = NetworkConnectionManager.Instance;
+                manager.RegisterGlobalServiceChangeHandler((s, e) => System.Threading.Interlocked.Increment(ref misses));
+                manager.Start(log);
+                Wait.For(() => misses == 1, "the first start to miss the channel");
+                // The retry thread holds the state open only for moments.
+                Wait.For(() => { manager.Start(); return misses == 2; }, "a second start to miss it");
+                Wait.For(() => log.Has("Unknown error on start") || log.Lines.Count(l => l.Contains(": On configuration endpoint creation")) == 2, "the second start's end");
+                var retry = (System.Threading.Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(NetworkConnectionManager.InternalInstance);
+                retry.Abort();
+                return log.Has("Unknown error on start") ? string.Join(Environment.NewLine, log.Lines) : null;
+            }
+        }
+
+        [Fact]
+        public void AStartThatFailsWhileTheRetryThreadRunsLeavesItRunning()
+        {
+            string settings = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(settings, Settings);
+            var domain = AppDomain.CreateDomain("unreachable", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = settings });
+            var manager = (Manager)domain.CreateInstanceAndUnwrap(typeof(Manager).Assembly.FullName, typeof(Manager).FullName);
+            Assert.Null(manager.StartAgainWhileRetrying());
+            System.IO.File.Delete(settings);
+        }
+    }
+}
