@@ -923,11 +923,11 @@ namespace WCFCommunications.Module.Services
                         // The subscription proxy is closed once the subscription is made.
                         var subscription = ChannelFactory<ISubscriptionManager<IGenericReceiver<TEventData>>>.CreateChannel(endpoint.Binding, endpoint.Address);
                         subscription.Subscribe(eventServiceConnection);
-                        ((ICommunicationObject)subscription).Close();
 
                         // Register the service with the heartbeat manager.
                         _heartbeatManager.RegisterDesiredService(eventService.InstanceId);
                         NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.Information, "Subscribed for type {0}", typeof(TEventData).Name);
+                        ((ICommunicationObject)subscription).Close();
                     }
                     catch (EndpointNotFoundException)
                     {
@@ -1305,12 +1305,12 @@ namespace WCFCommunications.Module.Services
                     var subscription = ChannelFactory<ISubscriptionManager<IGenericReceiver<TEventData>>>.CreateChannel(
                         endpoint.Binding, endpoint.Address);
                     subscription.Unsubscribe(eventServiceConnection);
-                    ((ICommunicationObject)subscription).Close();
 
                     // Unregister using the *service* description since the heartbeat manager uses both; a
                     // desired service (under a group) and a registered service (producing actual heartbeat messages).
                     _heartbeatManager.UnregisterDesiredService(eventService.InstanceId);
                     NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.Information, "Unsubscribed for type {0}", typeof(TEventData));
+                    ((ICommunicationObject)subscription).Close();
                 }
                 catch (EndpointNotFoundException)
                 {
