@@ -254,10 +254,7 @@ namespace WCFCommunications.Tests
   <configSections>
     <section name=""simpleServiceModelSection"" type=""WCFCommunications.Interface.Biz_Entities.SimpleServiceModelSection, WCFCommunications.Interface"" />
   </configSections>
-  <appSettings>
-    <add key=""MessageLogServerInternal"" value=""52540,52441,52450"" />
-  </appSettings>
-  <simpleServiceModelSection hostname=""localhost"" autoConfigurationChannelUri=""http://localhost:52440/AutoConfig"" autoConfigurationChannelBinding=""Http"" />
+  <simpleServiceModelSection hostname=""localhost"" autoConfigurationChannelUri=""net.tcp://localhost:52440/AutoConfig"" autoConfigurationChannelBinding=""NetTcp"" />
 </configuration>";
 
         public class Manager : MarshalByRefObject
@@ -269,14 +266,20 @@ namespace WCFCommunications.Tests
                 var log = new LogCollector();
                 var manager = NetworkConnectionManager.Instance;
                 manager.RegisterGlobalServiceChangeHandler((s, e) => System.Threading.Interlocked.Increment(ref misses));
-                manager.Start(log);
-                Wait.For(() => misses == 1, "the first start to miss the channel");
-                // The retry thread holds the state open only for moments.
-                Wait.For(() => { manager.Start(); return misses == 2; }, "a second start to miss it");
-                Wait.For(() => log.Has("Unknown error on start") || log.Lines.Count(l => l.Contains(": On configuration endpoint creation")) == 2, "the second start's end");
-                var retry = (System.Threading.Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(NetworkConnectionManager.InternalInstance);
-                retry.Abort();
-                return log.Has("Unknown error on start") ? string.Join(Environment.NewLine, log.Lines) : null;
+                try
+                {
+                    manager.Start(log);
+                    Wait.For(() => misses == 1, "the first start to miss the channel");
+                    // The retry thread holds the state open only for moments.
+                    Wait.For(() => { manager.Start(); return misses >= 2; }, "a second start to miss it");
+                    Wait.For(() => log.Has("Unknown error on start") || log.Lines.Count(l => l.Contains(": On configuration endpoint creation")) >= 2, "the second start's end");
+                    return log.Has("Unknown error on start") ? string.Join(Environment.NewLine, log.Lines) : null;
+                }
+                finally
+                {
+                    ((System.Threading.Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .GetValue(NetworkConnectionManager.InternalInstance)).Abort();
+                }
             }
         }
 
