@@ -59,7 +59,7 @@ namespace WCFCommunications.Module
 		public static T Decompress(byte[] message)
 		{
 			// Only the types a T can hold are made from the message.
-			NetDataContractSerializer net = new NetDataContractSerializer { Binder = new ExpectedTypesBinder(typeof(T)) };
+			NetDataContractSerializer net = new NetDataContractSerializer { Binder = ReceivedTypes };
 			MemoryStream lowLevelTransport = new MemoryStream(message);
 
 			XmlDictionaryReader xbw = XmlDictionaryReader.CreateBinaryReader(new
@@ -67,6 +67,11 @@ namespace WCFCommunications.Module
 
 			return (T)net.ReadObject(xbw);
 		}
+
+		/// <summary>
+		/// Worked out once per received type; the binder is only read after that.
+		/// </summary>
+		private static readonly ExpectedTypesBinder ReceivedTypes = new ExpectedTypesBinder(typeof(T));
 
 		/// <summary>
 		/// Binds the type names a message carries to types only when they are, or derive from, the
