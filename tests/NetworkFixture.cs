@@ -271,8 +271,15 @@ namespace WCFCommunications.Tests
             Peer?.Dispose();
             Hub?.Dispose();
             NetworkConnectionManager.Instance.Stop();
-            // The module's retry thread runs while the channel is out of reach; a request it starts
-            // while xunit unloads this domain never returns under Mono, and the unload waits for it.
+            EndRetryThread();
+        }
+
+        /// <summary>
+        /// The module's retry thread runs while the channel is out of reach; a request it starts
+        /// while xunit unloads this domain never returns under Mono, and the unload waits for it.
+        /// </summary>
+        public static void EndRetryThread()
+        {
             var retry = (Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(NetworkConnectionManager.InternalInstance);
             if ((retry.ThreadState & System.Threading.ThreadState.Suspended) != 0)
             {

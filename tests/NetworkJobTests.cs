@@ -277,8 +277,7 @@ namespace WCFCommunications.Tests
                 }
                 finally
                 {
-                    ((System.Threading.Thread)typeof(NetworkConnectionManager).GetField("_autoDetectThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                        .GetValue(NetworkConnectionManager.InternalInstance)).Abort();
+                    NetworkFixture.EndRetryThread();
                 }
             }
         }
