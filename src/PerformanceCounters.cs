@@ -16,14 +16,14 @@ namespace WCFCommunications.Module
 		{
 			if (baseMessageCounters == null)
 			{
-				string[] array = new string[eventTypes.Length];
-				string[] array2 = new string[eventTypes.Length];
+				string[] instanceNames = new string[eventTypes.Length];
+				string[] instanceHelp = new string[eventTypes.Length];
 				for (int i = 0; i < eventTypes.Length; i++)
 				{
-					array[i] = eventTypes[i].Name;
-					array2[i] = eventTypes[i].Name + " WCF Transport object";
+					instanceNames[i] = eventTypes[i].Name;
+					instanceHelp[i] = eventTypes[i].Name + " WCF Transport object";
 				}
-				baseMessageCounters = new SimplePerformanceCounters("WCF Messaging", array, array2, new string[] { "Current Queue Size" }, false);
+				baseMessageCounters = new SimplePerformanceCounters("WCF Messaging", instanceNames, instanceHelp, new string[] { "Current Queue Size" }, false);
 			}
 		}
 

@@ -268,7 +268,7 @@ namespace WCFCommunications.Module.Services
                     // The timestamp is taken before the queue is drained, so services refreshed in
                     // this pass are compared against a slightly earlier time and are not marked
                     // stale by it.
-                    var diagnosticsMaker = DateTime.Now;
+                    var freshStamp = DateTime.Now;
 
                     // The queue is locked while it is drained, so the handler cannot enqueue
                     // during processing. Long processing here delays incoming beats.
@@ -294,7 +294,7 @@ namespace WCFCommunications.Module.Services
                         }
                     }
 
-                    ReviewFreshness(diagnosticsMaker);
+                    ReviewFreshness(freshStamp);
                 }
                 catch (Exception e)
                 {
@@ -479,16 +479,16 @@ namespace WCFCommunications.Module.Services
             foreach(var liveService in heartbeatMessage.LivingServices)
             {
                 var serverKnows = false;
-                var stuff = _connectionManager.AvailableServices;
-                lock (stuff)
+                var availableServices = _connectionManager.AvailableServices;
+                lock (availableServices)
                 {
                     try
                     {
                         // The loop searches every provider group. One match is enough to treat the
                         // service as known.
-                        foreach (var listOfPeeps in _connectionManager.AvailableServices)
+                        foreach (var providers in _connectionManager.AvailableServices)
                         {
-                            serverKnows = listOfPeeps.Contains(liveService);
+                            serverKnows = providers.Contains(liveService);
                             if (serverKnows)
                                 break;
                         }

@@ -100,26 +100,26 @@ namespace WCFCommunications.Module.Services
                 // Null means nothing has been logged yet. The first result is always logged, and
                 // after that only changes between success and failure are logged.
                 bool? success = null;
-                NetworkConnectionManager nwCache = NetworkConnectionManager.InternalInstance;
-                var connProc = nwCache.CreateConnectionService(_ssd);
+                NetworkConnectionManager connectionManager = NetworkConnectionManager.InternalInstance;
+                var connProc = connectionManager.CreateConnectionService(_ssd);
                 while (!_terminatePoller)
                 {
                     try
                     {
                         // some bindings invalidate our channel when they cause the endpoint not found exception...
-                        var comm = ((ICommunicationObject)connProc).State;
+                        var state = ((ICommunicationObject)connProc).State;
                         // A faulted or closed channel is aborted and replaced before the call.
                         // Created and Opening channels are kept, since they can still open.
-                        if (comm != CommunicationState.Opened 
-                            && comm != CommunicationState.Opening 
-                            && comm != CommunicationState.Created)
+                        if (state != CommunicationState.Opened 
+                            && state != CommunicationState.Opening 
+                            && state != CommunicationState.Created)
                         {
                             ((ICommunicationObject)connProc).Abort();
-                            connProc = nwCache.CreateConnectionService(_ssd);
+                            connProc = connectionManager.CreateConnectionService(_ssd);
                         }
                         // Each pass announces this process's reply address and provided services
                         // to the manually configured server.
-                        connProc.OnExternalServerManualStart(nwCache.PrimaryReplyAddress, nwCache.ProvidedServices);
+                        connProc.OnExternalServerManualStart(connectionManager.PrimaryReplyAddress, connectionManager.ProvidedServices);
 
                         if (!(success.HasValue && success.Value))
                         {

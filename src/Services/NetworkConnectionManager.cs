@@ -291,9 +291,9 @@ namespace WCFCommunications.Module.Services
                     LinkedList<SimpleServiceDescription> extList = new LinkedList<SimpleServiceDescription>();
                     lock (_availableServices)
                     {
-                        foreach (LinkedList<SimpleServiceDescription> availListCoarser in _availableServices.Values)
+                        foreach (LinkedList<SimpleServiceDescription> providers in _availableServices.Values)
                         {
-                            foreach (SimpleServiceDescription desc in availListCoarser)
+                            foreach (SimpleServiceDescription desc in providers)
                             {
                                 extList.AddLast(desc);
                             }
@@ -558,7 +558,7 @@ namespace WCFCommunications.Module.Services
                 SimpleServiceDescription serviceDescription = SelectConnection(_availableServices[serviceType]);
                 // If a provider is already known, subscription runs on the thread pool, so the
                 // caller is not blocked by network calls.
-                ThreadPool.QueueUserWorkItem(AddExternaEventServiceWrapper<TMessage>, serviceDescription);
+                ThreadPool.QueueUserWorkItem(AddExternalEventServiceWrapper<TMessage>, serviceDescription);
             }
         }
 
@@ -578,7 +578,7 @@ namespace WCFCommunications.Module.Services
             if (_availableServices.ContainsKey(serviceType))
             {
                 SimpleServiceDescription serviceDescription = SelectConnection(_availableServices[serviceType]);
-                ThreadPool.QueueUserWorkItem(AddExternaEventServiceWrapper<TMessage>, serviceDescription);
+                ThreadPool.QueueUserWorkItem(AddExternalEventServiceWrapper<TMessage>, serviceDescription);
             }
         }
 
@@ -786,7 +786,7 @@ namespace WCFCommunications.Module.Services
             return extraSideListenDescs;
         }
 
-        private void AddExternaEventServiceWrapper<TMessage>(object state)
+        private void AddExternalEventServiceWrapper<TMessage>(object state)
         {
             AddExternalEventService<TMessage>(state as SimpleServiceDescription);
         }
@@ -957,10 +957,10 @@ namespace WCFCommunications.Module.Services
                 ServiceMessageModel messageModel, string[] providerAddresses,
                 string process, string machine, string instanceId)
         {
-            var serviceDescription = new ServiceStatusEventArgs(groupId, contractType, status, messageModel, providerAddresses, process, machine, instanceId);
+            var eventArgs = new ServiceStatusEventArgs(groupId, contractType, status, messageModel, providerAddresses, process, machine, instanceId);
             if (_globalServiceChangeHandler != null)
             {
-                _globalServiceChangeHandler(this, serviceDescription);
+                _globalServiceChangeHandler(this, eventArgs);
             }
 
             if (_serviceChangeHandlers.ContainsKey(contractType))
@@ -968,7 +968,7 @@ namespace WCFCommunications.Module.Services
                 var handler = _serviceChangeHandlers[contractType];
                 if (handler != null)
                 {
-                    handler(this, serviceDescription);
+                    handler(this, eventArgs);
                 }
             }
         }
@@ -1190,7 +1190,7 @@ namespace WCFCommunications.Module.Services
         {
             var endpoint = service.ToExternalEndpoint();
 
-            TChannel eventProviderProxy;
+            TChannel clientProxy;
 
             // The address passes through ChangeIPAddress, with RemoteAddress, before the channel
             // is made.
@@ -1202,34 +1202,34 @@ namespace WCFCommunications.Module.Services
             if (service.Model == ServiceMessageModel.Duplex)
             {
                 // If this is a duplex connection, we need to create a call-backable client; use our connector
-                eventProviderProxy = CreateClientSideDuplexConnection<TChannel>(endpoint);
+                clientProxy = CreateClientSideDuplexConnection<TChannel>(endpoint);
             }
             else
             {
                 // If this is not a duplex connection, the call-backable client can be null
-                eventProviderProxy = CreateClientSideSimplexConnection<TChannel>(endpoint);
+                clientProxy = CreateClientSideSimplexConnection<TChannel>(endpoint);
             }
 
             // add the fualted handler if reconnection lambda if enabled.
-            if (eventProviderProxy is IChannel && _handleFault)
+            if (clientProxy is IChannel && _handleFault)
             {
 
-                (eventProviderProxy as IChannel).Faulted +=
+                (clientProxy as IChannel).Faulted +=
                     (e, o) =>
                         HandleClientFault<TChannel>(service, endpoint.Contract.Name);
             }
 
-            if (eventProviderProxy is IContextChannel)
+            if (clientProxy is IContextChannel)
             {
                 // As good as unbounded: Mono turns the timeout into int milliseconds, and
                 // TimeSpan.MaxValue overflows there (x86 sockets and HTTP channels refuse it).
-                (eventProviderProxy as IContextChannel).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
+                (clientProxy as IContextChannel).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
 
-                (eventProviderProxy as IContextChannel).Faulted +=
+                (clientProxy as IContextChannel).Faulted +=
                     (e, o) =>
                         HandleClientFault<TChannel>(service, endpoint.Contract.Name);
             }
-            return eventProviderProxy;
+            return clientProxy;
         }
 
         private TChannel CreateClientSideSimplexConnection<TChannel>(ServiceEndpoint endpoint)

@@ -27,18 +27,18 @@ namespace WCFCommunications.Module.Services
         /// Tells NetworkConnectionManager how to create a service host
         /// to deliver an instance of TServiceImplementation over the network.
         /// </summary>
-        /// <typeparam name="TServiceImplemenation">The class that implements the service to be delivered.</typeparam>
+        /// <typeparam name="TServiceImplementation">The class that implements the service to be delivered.</typeparam>
         /// <param name="service">The ServiceDescription that describes the location and behavior characteristics of the network service.</param>
         /// <param name="singleton">The instance of TServiceImplementation that will serve all requests over the network.</param>
         /// <param name="resourceManager">The NetworkResourceManager instance to track the service host in.</param>
-        internal static ServiceHost CreateServiceHost<TServiceImplemenation>(
-            SimpleServiceDescription service, TServiceImplemenation singleton,
+        internal static ServiceHost CreateServiceHost<TServiceImplementation>(
+            SimpleServiceDescription service, TServiceImplementation singleton,
             NetworkResourceManager resourceManager, bool isExternal)
         {
-            // The generic overload only picks the service type from TServiceImplemenation and
+            // The generic overload only picks the service type from TServiceImplementation and
             // passes no secondary endpoints; the singleton instance is handed to the host as the
             // object that serves every request.
-            return CreateServiceHost(typeof(TServiceImplemenation), service, singleton, resourceManager, null, isExternal);
+            return CreateServiceHost(typeof(TServiceImplementation), service, singleton, resourceManager, null, isExternal);
         }
 
         /// <summary>
@@ -62,9 +62,9 @@ namespace WCFCommunications.Module.Services
         /// Builds a host that creates its own service instances from TServiceImplementation rather
         /// than using a supplied object, with no secondary endpoints.
         /// </summary>
-        internal static ServiceHost CreateServiceHost<TServiceImplementation>(SimpleServiceDescription serviceDescriptions, NetworkResourceManager resourceManager, bool isExternal)
+        internal static ServiceHost CreateServiceHost<TServiceImplementation>(SimpleServiceDescription serviceDescription, NetworkResourceManager resourceManager, bool isExternal)
         {
-            return CreateServiceHost(typeof(TServiceImplementation), serviceDescriptions, resourceManager, null, isExternal);
+            return CreateServiceHost(typeof(TServiceImplementation), serviceDescription, resourceManager, null, isExternal);
         }
 
         /// <summary>
@@ -120,9 +120,9 @@ namespace WCFCommunications.Module.Services
                 host.Abort();
                 // The replacement host is registered with the resource manager inside the
                 // recursive call, which replaces the faulted host's entry under the same key.
-                ServiceHost host2 = CreateServiceHost(serviceType, serviceDescription, resourceManager, secondaryDescriptions, isExternal);
+                ServiceHost restartedHost = CreateServiceHost(serviceType, serviceDescription, resourceManager, secondaryDescriptions, isExternal);
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.WCF, TraceEventType.Warning,
-                    "Service {0} @ {1} restarted!", host2.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
+                    "Service {0} @ {1} restarted!", restartedHost.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
             };
             // Manage the connection for dispose when shutting down.
             if (serviceDescription.Model == ServiceMessageModel.Multicast)
@@ -177,9 +177,9 @@ namespace WCFCommunications.Module.Services
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.WCF, TraceEventType.Warning,
                     "Service {0} @ {1} faulted!", host.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
                 host.Abort();
-                ServiceHost host2 = CreateServiceHost(serviceType, serviceDescription, singleton, resourceManager, secondaryDescriptions, isExternal);
+                ServiceHost restartedHost = CreateServiceHost(serviceType, serviceDescription, singleton, resourceManager, secondaryDescriptions, isExternal);
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.WCF, TraceEventType.Warning,
-                    "Service {0} @ {1} restarted!", host2.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
+                    "Service {0} @ {1} restarted!", restartedHost.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
             };
             // Manage the connection for dispose when shutting down.
             if (serviceDescription.Model == ServiceMessageModel.Multicast)
@@ -246,9 +246,9 @@ namespace WCFCommunications.Module.Services
                     NetworkConnectionManager.InternalInstance.FireNetworkFaultEvent<TEventData>
                         (serviceDescription.GroupId);
                 } catch (Exception e1) { Trace.WriteLine("NetworkConnnectionManager Failed to raise the event " + e1); }
-                ServiceHost host2 = CreateServiceHost<TEventData>(serviceType, serviceDescription, singleton, resourceManager, secondaryDescriptions, isExternal);
+                ServiceHost restartedHost = CreateServiceHost<TEventData>(serviceType, serviceDescription, singleton, resourceManager, secondaryDescriptions, isExternal);
                 NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.WCF, TraceEventType.Warning,
-                    "Service {0} @ {1} restarted!", host2.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
+                    "Service {0} @ {1} restarted!", restartedHost.Description.Endpoints[0].Contract.Name, serviceDescription.Address);
             };
             // Manage the connection for dispose when shutting down.
             if (serviceDescription.Model == ServiceMessageModel.Multicast)

@@ -145,36 +145,36 @@ namespace WCFCommunications.Module.Services
 
         private void CloseComplete(IAsyncResult result)
         {
-            ICommunicationObject y = (ICommunicationObject) result.AsyncState;
+            ICommunicationObject networkedObject = (ICommunicationObject) result.AsyncState;
             try
             {
-                y.EndClose(result);
+                networkedObject.EndClose(result);
             }
             catch (TimeoutException)
             {
                 // An object that times out while closing is aborted so that its resources are
                 // released anyway.
                 NetworkDiagnosticsManager.Instance.Log(
-                    NetworkDiagnosticsSource.WCF, TraceEventType.Warning, "Timeout on closing {0}; aborting connection", y.GetType().Name);
-                y.Abort();
+                    NetworkDiagnosticsSource.WCF, TraceEventType.Warning, "Timeout on closing {0}; aborting connection", networkedObject.GetType().Name);
+                networkedObject.Abort();
             }
             catch (CommunicationObjectFaultedException)
             {
                 NetworkDiagnosticsManager.Instance.Log(
                     NetworkDiagnosticsSource.WCF, TraceEventType.Warning, "Fault on closing {0}; connection already aborted",
-                    y.GetType().Name);
+                    networkedObject.GetType().Name);
             }
             catch (CommunicationException e)
             {
                 NetworkDiagnosticsManager.Instance.Log(
                     NetworkDiagnosticsSource.WCF, TraceEventType.Warning, "General network error on closing {0}; {1}",
-                    y.GetType().Name, e.Message);
+                    networkedObject.GetType().Name, e.Message);
             }
             catch (Exception e)
             {
                 NetworkDiagnosticsManager.Instance.Log(
                     NetworkDiagnosticsSource.WCF, TraceEventType.Warning, "General error on closing {0}; {1}",
-                    y.GetType().Name, e.Message);
+                    networkedObject.GetType().Name, e.Message);
             }
         }
 
@@ -193,9 +193,9 @@ namespace WCFCommunications.Module.Services
 
             lock (_eventHandlerConnections)
             {
-                foreach (ICommunicationObject y in _eventHandlerConnections.Values)
+                foreach (ICommunicationObject connection in _eventHandlerConnections.Values)
                 {
-                    SafeClose(y);
+                    SafeClose(connection);
                 }
                 _eventHandlerConnections.Clear();
             }

@@ -581,22 +581,22 @@ namespace WCFCommunications.Module.Services
 
         internal void ChangeIPAddress(string address, ref string url)
         {
-            int index;
+            int schemeEnd;
             if (!string.IsNullOrEmpty(address))
             {
                 if (!url.Contains(address))
                 {
-                    index = url.IndexOf("://");
-                    int index2 = url.IndexOf("/", index + 3);
+                    schemeEnd = url.IndexOf("://");
+                    int pathStart = url.IndexOf("/", schemeEnd + 3);
                     // A URI with no path ends its host part at its end.
-                    if (index2 < 0)
+                    if (pathStart < 0)
                     {
-                        index2 = url.Length;
+                        pathStart = url.Length;
                     }
-                    var substr = url.Substring(index + 3, index2 - index - 3);
-                    var splitstr = substr.Split(new char[] {':'});
+                    var hostAndPort = url.Substring(schemeEnd + 3, pathStart - schemeEnd - 3);
+                    var hostParts = hostAndPort.Split(new char[] {':'});
                     // Only the host part is replaced; the same text may stand in the path.
-                    url = url.Substring(0, index + 3) + RemoteAddress + url.Substring(index + 3 + splitstr[0].Length);
+                    url = url.Substring(0, schemeEnd + 3) + RemoteAddress + url.Substring(schemeEnd + 3 + hostParts[0].Length);
                 }
             }
         }
