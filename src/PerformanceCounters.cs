@@ -23,7 +23,7 @@ namespace WCFCommunications.Module
 					instanceNames[i] = eventTypes[i].Name;
 					instanceHelp[i] = eventTypes[i].Name + " WCF Transport object";
 				}
-				baseMessageCounters = new SimplePerformanceCounters("WCF Messaging", instanceNames, instanceHelp, new string[] { "Current Queue Size" }, false);
+				baseMessageCounters = new SimplePerformanceCounters("WCF Messaging", instanceNames, instanceHelp, new string[] { QUEUE_SIZE_COUNTER }, false);
 			}
 		}
 
@@ -40,7 +40,7 @@ namespace WCFCommunications.Module
 		{
 			if (baseMessageCounters != null)
 			{
-				baseMessageCounters.Report(typeof(T).Name, "Current Queue Size", current);
+				baseMessageCounters.Report(typeof(T).Name, QUEUE_SIZE_COUNTER, current);
 			}
 		}
 	}

@@ -384,7 +384,7 @@ namespace WCFCommunications.Module.Services
                 if (!_logOnError.TryGetValue(heartbeatInfo.GroupId, out log))
                     log = false;
                 if (log)
-                    NetworkDiagnosticsManager.Instance.Log(default(NetworkDiagnosticsSource), TraceEventType.Warning, "Failed to heartbeat (may be due to disconnected process): {0}", ex);
+                    NetworkDiagnosticsManager.Instance.Log(NetworkDiagnosticsSource.General, TraceEventType.Warning, "Failed to heartbeat (may be due to disconnected process): {0}", ex);
 
                 _logOnError[heartbeatInfo.GroupId] = false;
             }

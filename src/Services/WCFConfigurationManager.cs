@@ -12,6 +12,7 @@ namespace WCFCommunications.Module.Services
     using WCFCommunications.Interface.Biz_Entities;
     using WCFCommunications.Interface.Constants;
     using WCFCommunications.Module.Biz_Entities;
+    using WCFCommunications.Module.Constants;
 
     /// <summary>
     /// Reads the simple service model section once per instance, caches derived values lazily, and
@@ -355,11 +356,10 @@ namespace WCFCommunications.Module.Services
             bool includeExceptionDetailInFaults = ssms.IncludeExceptionDetailInFaults;
             string baseAddress = ssms.BaseAddress;
 
-            string protocol = "net.tcp";
             string ip = Common.GetIpAddressForUniEndpoint(remoteServer);
             int port = (isAutoConfigHost) ? DefaultUnicastPort : LoadAvailablePort();
 
-            string url = string.Format("{0}://{1}:{2}/{3}_{4}", protocol, ip, port, "AutoReply", InstanceId);
+            string url = string.Format("{0}://{1}:{2}/{3}_{4}", AutoConnectionConstants.AUTO_CONFIG_UNI_PROTOCOL, ip, port, "AutoReply", InstanceId);
 
             return SimpleServiceDescription.CreateTargetedConfigChannelDescription(
                 ElnetoUtils.ConstructUri(url).ToString(),
@@ -518,8 +518,8 @@ namespace WCFCommunications.Module.Services
             }
             catch (ArgumentOutOfRangeException)
             {
-                NetworkDiagnosticsManager.Instance.LogError(NetworkDiagnosticsSource.Internal, "Unable to scan list of open ports; falling back on default port: {0}", 52128);
-                uPort = 52128;
+                NetworkDiagnosticsManager.Instance.LogError(NetworkDiagnosticsSource.Internal, "Unable to scan list of open ports; falling back on default port: {0}", AutoConnectionConstants.AUTO_CONFIG_UNI_PORT);
+                uPort = AutoConnectionConstants.AUTO_CONFIG_UNI_PORT;
             }
 
             return uPort;
