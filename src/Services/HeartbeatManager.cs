@@ -187,7 +187,7 @@ namespace WCFCommunications.Module.Services
         {
             _state = status;
             lock (_heartbeatSenderLock)
-                System.Threading.Monitor.Pulse(_heartbeatSenderLock);
+                Monitor.Pulse(_heartbeatSenderLock);
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace WCFCommunications.Module.Services
                     // Waiting on the monitor instead of sleeping lets SetServiceStatus pulse the
                     // lock and cut the wait short.
                     lock (_heartbeatSenderLock)
-                        System.Threading.Monitor.Wait(_heartbeatSenderLock, _senderInterval);
+                        Monitor.Wait(_heartbeatSenderLock, _senderInterval);
                 }
             }
         }
@@ -332,7 +332,7 @@ namespace WCFCommunications.Module.Services
                 try
                 {
                     // The boolean check could be done in RequestService<T>, but just checking already
-                    // constructed dictionary is a goo bit faster
+                    // constructed dictionary is a good bit faster
                     bool desired;
                     lock (_desiredServices)
                         desired = _desiredServices.ContainsKey(heartbeatInfo.InstanceId) && _desiredServices[heartbeatInfo.InstanceId];

@@ -1164,14 +1164,11 @@ namespace WCFCommunications.Module.Services
                 return null;
             }
 
-            TChannel clientProxy;
             // The timeout is written onto the shared cached description, so it also affects later
             // connections made from it.
             SetTimeoutOnService(serviceToConnect, timeout);
 
-            clientProxy = CreateClientSideConnection<TChannel>(serviceToConnect, allowAdd: true);
-
-            return clientProxy;
+            return CreateClientSideConnection<TChannel>(serviceToConnect, allowAdd: true);
         }
 
         private void SetTimeoutOnService(SimpleServiceDescription service, TimeSpan timeout)
@@ -1210,7 +1207,7 @@ namespace WCFCommunications.Module.Services
                 clientProxy = CreateClientSideSimplexConnection<TChannel>(endpoint);
             }
 
-            // add the fualted handler if reconnection lambda if enabled.
+            // Add the faulted handler if reconnection is enabled.
             if (clientProxy is IChannel && _handleFault)
             {
 
@@ -1355,25 +1352,25 @@ namespace WCFCommunications.Module.Services
         public void FireNetworkFaultEvent<TMessage>(string groupId)
         {
             // This trace names another file; the method itself lives in this class.
-            System.Diagnostics.Trace.WriteLine("NetworkManagerUtilities.cs:FireNetworkFaultEvent<TMessage> where Tmessage is" + typeof(TMessage));
+            Trace.WriteLine("NetworkManagerUtilities.cs:FireNetworkFaultEvent<TMessage> where Tmessage is" + typeof(TMessage));
             if (_networkFaultHandlers.ContainsKey(typeof(TMessage)))
             {
                 var handler = _networkFaultHandlers[typeof(TMessage)];
                 if (handler != null)
                 {
-                    System.Diagnostics.Trace.WriteLine("NetworkManagerUtilities:FireNetworkFaultEvent<TMessage> invoking the callback before");
+                    Trace.WriteLine("NetworkManagerUtilities:FireNetworkFaultEvent<TMessage> invoking the callback before");
                     var networkFaultEventArgs = new NetworkFaultEventArgs(typeof(TMessage), groupId);
                     handler(this, networkFaultEventArgs);
-                    System.Diagnostics.Trace.WriteLine("NetworkManagerUtilities:FireNetworkFaultEvent<TMessage> invoking the callback after");
+                    Trace.WriteLine("NetworkManagerUtilities:FireNetworkFaultEvent<TMessage> invoking the callback after");
                 }
                 else
                 {
-                    System.Diagnostics.Trace.WriteLine("NetworkManagerUtilities no event set for the NetworkfaultEvent");
+                    Trace.WriteLine("NetworkManagerUtilities no event set for the NetworkfaultEvent");
                 }
             }
             else
             {
-                System.Diagnostics.Trace.WriteLine(" NetworkManagerUtilities.cs:FireNetworkFaultEvent<TMessage> not contained");
+                Trace.WriteLine(" NetworkManagerUtilities.cs:FireNetworkFaultEvent<TMessage> not contained");
             }
         }
 
@@ -1467,7 +1464,7 @@ namespace WCFCommunications.Module.Services
                 {
                     // When there is no remote address, or it is "localhost", the processor is
                     // hosted with hostAll false. Any other remote address passes hostAll true.
-                    if (remoteAddress == "localhost" || string.IsNullOrEmpty(remoteAddress) == true)
+                    if (remoteAddress == "localhost" || string.IsNullOrEmpty(remoteAddress))
                     {
                         NetworkManagerUtilities.CreateServiceHost<AutoConnectionProcessor>(autoConfigMultiEndpoint, _resourceManager, false);
                     }

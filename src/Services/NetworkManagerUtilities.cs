@@ -436,21 +436,19 @@ namespace WCFCommunications.Module.Services
         /// </summary>
         internal static ChannelFactory<T> SetMaxItemsInObjectGraph<T>(ChannelFactory<T> factory)
         {
-            ChannelFactory<T> returnFactory = factory;
             if (factory != null)
             {
-                foreach (OperationDescription operation in returnFactory.Endpoint.Contract.Operations)
+                foreach (OperationDescription operation in factory.Endpoint.Contract.Operations)
                 {
                     DataContractSerializerOperationBehavior dataContractBehavior =
-                        operation.Behaviors.Find<DataContractSerializerOperationBehavior>()
-                        as DataContractSerializerOperationBehavior;
+                        operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
                     if (dataContractBehavior != null)
                     {
                         dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
                     }
                 }
             }
-            return returnFactory;
+            return factory;
         }
         /// <summary>
         /// This is the duplex form of the overload above, with the same in-place change and the
@@ -458,21 +456,19 @@ namespace WCFCommunications.Module.Services
         /// </summary>
         internal static DuplexChannelFactory<T> SetMaxItemsInObjectGraph<T>(DuplexChannelFactory<T> factory)
         {
-            DuplexChannelFactory<T> returnFactory = factory;
             if (factory != null)
             {
-                foreach (OperationDescription operation in returnFactory.Endpoint.Contract.Operations)
+                foreach (OperationDescription operation in factory.Endpoint.Contract.Operations)
                 {
                     DataContractSerializerOperationBehavior dataContractBehavior =
-                        operation.Behaviors.Find<DataContractSerializerOperationBehavior>()
-                        as DataContractSerializerOperationBehavior;
+                        operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
                     if (dataContractBehavior != null)
                     {
                         dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
                     }
                 }
             }
-            return returnFactory;
+            return factory;
         }
 
         internal static Uri GenerateInternalAddress<T>(WCFConfigurationManager configurationManager, SimpleServiceDescription serviceDescription)

@@ -74,8 +74,7 @@ namespace WCFCommunications.Module.Services
             {
                 throw new ArgumentException("Expected 1 generic parameter (event data) in the service contract. ContractType = " + typeof(TEventServiceContract).AssemblyQualifiedName + "; GenericArguments = " + genericParameters);
             }
-            Type contractedEventDataType = genericParameters[0];
-            return contractedEventDataType;
+            return genericParameters[0];
         }
 
         /// <summary>
@@ -85,14 +84,10 @@ namespace WCFCommunications.Module.Services
         /// </summary>
         internal static ServiceHost CreateSingleCallEventHandler(Type eventDataType, Type eventServiceType, SimpleServiceDescription eventServiceDescription, NetworkResourceManager resourceManager)
         {
-            ServiceHost retVal;
-
-            retVal = (ServiceHost)InvokeAsGeneric(
+            return (ServiceHost)InvokeAsGeneric(
                 typeof(NetworkManagerUtilities).GetMethod("CreateSingleCallEventHandler", BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.NonPublic),
                 new Type[] { eventDataType, eventServiceType },
                 new object[] { eventServiceDescription, resourceManager });
-
-            return retVal;
         }
 
         /// <summary>

@@ -300,8 +300,6 @@ namespace WCFCommunications.Module.Services
         {
             SimpleServiceSection ssms = GetSimpleServiceModel();
 
-            MessageBinding binding = ssms.AutoConfigurationChannelBinding;
-
             Uri mesh = ElnetoUtils.ConstructUri(ssms.AutoConfigurationChannelUri);
 
             return mesh.Host;

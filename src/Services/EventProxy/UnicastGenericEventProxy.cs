@@ -305,7 +305,7 @@ namespace WCFCommunications.Module.Services.EventProxy
             ThreadStateBase threadState = (ThreadStateBase)state;
             SendStatus currentStatus = SendStatus.Failed;
             
-            while (!_disposing && currentStatus != SendStatus.Disconnected && threadState.Running == true)
+            while (!_disposing && currentStatus != SendStatus.Disconnected && threadState.Running)
             {
                 currentStatus = DoProcessMessages(threadState);
             }

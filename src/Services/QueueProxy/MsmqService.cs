@@ -1,12 +1,16 @@
 namespace WCFCommunications.Module.Services.QueueProxy
 {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using System.Runtime.Serialization;
+    using System.ServiceModel;
     using System.ServiceModel.MsmqIntegration;
     using System.Text;
     using System.Xml;
+    using WCFCommunications.Interface.Biz_Entities;
     using WCFCommunications.Interface.Biz_Entities.Queue;
+    using WCFCommunications.Interface.Constants;
     using WCFCommunications.Interface.Services;
 
     /// <summary>
@@ -21,7 +25,7 @@ namespace WCFCommunications.Module.Services.QueueProxy
             proxy.Receive(receiveParameters.Id, receiveParameters.Body);
         }
 
-        public void OnBatchReceipt(MsmqMessage<ReceiveParameters<System.Collections.Generic.ICollection<TEventData>>> message)
+        public void OnBatchReceipt(MsmqMessage<ReceiveParameters<ICollection<TEventData>>> message)
         {
             TService proxy = new TService();
             proxy.BatchReceive(message.Body.Id, message.Body.Body);
@@ -32,7 +36,7 @@ namespace WCFCommunications.Module.Services.QueueProxy
     /// Single instance mode makes every queued message go to the one handler given to the
     /// constructor.
     /// </summary>
-    [System.ServiceModel.ServiceBehavior(InstanceContextMode = System.ServiceModel.InstanceContextMode.Single)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class MsmqSingleReceiver<T> : IMsmqReceiver<T>
     {
         IGenericReceiver<T> _singleton;
@@ -59,7 +63,7 @@ namespace WCFCommunications.Module.Services.QueueProxy
             return (ReceiveParameters<T>)serializer.ReadObject(reader);
         }
 
-        public void OnBatchReceipt(MsmqMessage<ReceiveParameters<System.Collections.Generic.ICollection<T>>> message)
+        public void OnBatchReceipt(MsmqMessage<ReceiveParameters<ICollection<T>>> message)
         {
             _singleton.BatchReceive(message.Body.Id, message.Body.Body);
         }
@@ -78,16 +82,16 @@ namespace WCFCommunications.Module.Services.QueueProxy
         {
             // Resolved under the IGenericReceiver contract name, so that service's configuration
             // entry applies, then retyped to the queue contract for the proxy.
-            WCFCommunications.Interface.Biz_Entities.SimpleServiceDescription description = WCFConfigurationManager.Default.RetrieveDescription(typeof(IGenericReceiver<M>), Interface.Constants.MessageBinding.Unknown, "");
+            SimpleServiceDescription description = WCFConfigurationManager.Default.RetrieveDescription(typeof(IGenericReceiver<M>), MessageBinding.Unknown, "");
             description.ContractTypeFullyQualifiedName = typeof(IMsmqReceiver<M>).AssemblyQualifiedName;
             _remoteProxy = _connectionManager.CreatePrivateEventProxy<IMsmqReceiver<M>>(description);
         }
 
-        public void Subscribe(WCFCommunications.Interface.Biz_Entities.SimpleServiceDescription callbackService)
+        public void Subscribe(SimpleServiceDescription callbackService)
         {
         }
 
-        public void Unsubscribe(WCFCommunications.Interface.Biz_Entities.SimpleServiceDescription callbackService)
+        public void Unsubscribe(SimpleServiceDescription callbackService)
         {
         }
 

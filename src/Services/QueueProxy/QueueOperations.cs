@@ -20,8 +20,7 @@ namespace WCFCommunications.Module.Services.QueueProxy
             {
                 using (MessageQueue queue = MessageQueue.Create(internalName))
                 {
-                    Uri uri;
-                    uri = ElnetoUtils.ConstructUri(externalName);
+                    Uri uri = ElnetoUtils.ConstructUri(externalName);
                     queue.MulticastAddress = uri.AbsolutePath;
                 }
             }
