@@ -454,7 +454,7 @@ namespace WCFCommunications.Module.Services
         /// <summary>
         /// Our proactive knowledge of a service has proven to be stale. 
         /// </summary>
-        /// /// <param name="staleService">The endpoint that is no longer responding</param>
+        /// <param name="staleService">The endpoint that is no longer responding</param>
         private void ReportStaleService(SimpleServiceDescription staleService)
         {
             // Dropping the history and interval entries stops the service from being reported

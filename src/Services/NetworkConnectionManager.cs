@@ -10,6 +10,7 @@ using WCFCommunications.Interface.Biz_Entities;
 using WCFCommunications.Interface.Constants;
 using WCFCommunications.Interface.Providers;
 using WCFCommunications.Interface.Services;
+using Elneto.Utilities;
 using Spy = Elneto.Utilities.StackTraceHelper;
 using WCFCommunications.Module.Biz_Entities;
 
@@ -162,11 +163,11 @@ namespace WCFCommunications.Module.Services
             // after the foreground threads end.
             _autoDetectThread.IsBackground = true;
 
-            externalForMGCPort = WCFConfigurationManager.GetSendPortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerExternalForMGCCommunications);
-            internalPort = WCFConfigurationManager.GetSendPortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerInternal);
-            replyToMGCPort = WCFConfigurationManager.GetSendPortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerReplyToMGCCommunications);
-            WCFConfigurationManager.Default.MGCStartReceivePort = WCFConfigurationManager.GetReceivePortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerInternal, start: true);
-            WCFConfigurationManager.Default.MGCEndReceivePort = WCFConfigurationManager.GetReceivePortNumber(Elneto.Utilities.ServiceNameCollection.MessageLogServerInternal, start: false);
+            externalForMGCPort = WCFConfigurationManager.GetSendPortNumber(ServiceNameCollection.MessageLogServerExternalForMGCCommunications);
+            internalPort = WCFConfigurationManager.GetSendPortNumber(ServiceNameCollection.MessageLogServerInternal);
+            replyToMGCPort = WCFConfigurationManager.GetSendPortNumber(ServiceNameCollection.MessageLogServerReplyToMGCCommunications);
+            WCFConfigurationManager.Default.MGCStartReceivePort = WCFConfigurationManager.GetReceivePortNumber(ServiceNameCollection.MessageLogServerInternal, start: true);
+            WCFConfigurationManager.Default.MGCEndReceivePort = WCFConfigurationManager.GetReceivePortNumber(ServiceNameCollection.MessageLogServerInternal, start: false);
         }
 
         /// <summary>
