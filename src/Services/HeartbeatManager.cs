@@ -486,7 +486,7 @@ namespace WCFCommunications.Module.Services
                     {
                         // The loop searches every provider group. One match is enough to treat the
                         // service as known.
-                        foreach (var providers in _connectionManager.AvailableServices)
+                        foreach (var providers in availableServices)
                         {
                             serverKnows = providers.Contains(liveService);
                             if (serverKnows)
